@@ -10,10 +10,11 @@ namespace CloudPackManager
 	[Register("AppDelegate")]
 	public class AppDelegate : NSApplicationDelegate
 	{
+        public static AppDelegate Instance;
+
         public AppDelegate(bool hide)
         {
-            AvaloniaLocator.CurrentMutable
-                            .Bind<AppDelegate>().ToConstant(this);
+            Instance = this;
             if (hide == true)
             {
                 NSApplication.SharedApplication.ActivationPolicy = NSApplicationActivationPolicy.Accessory;

@@ -10,6 +10,7 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using CloudPackManager.Enums;
 using CloudPackManager.Models;
 using CloudPackManager.Services;
 using CloudPackManager.ViewModels;
@@ -824,7 +825,7 @@ namespace CloudPackManager
             try
             {
                 using (var client = new WebClient())
-                using (var stream = client.OpenRead("http://bing.com"))
+                using (var stream = client.OpenRead(Environment.GetEnvironmentVariable("CPM_CHECK_URL") ?? "http://bing.com"))
                     return true;
             }
             catch

@@ -43,26 +43,27 @@ namespace CloudPackManager.Services
         /// Catalogue list: text whose first line holds tab-separated column names and whose later
         /// lines hold one item each.
         /// </summary>
-        private const string CPItemsListUrl_new = "https://packs.example/_CloudPackList.tsv";
+        static readonly string PacksUrl = Environment.GetEnvironmentVariable("CPM_PACKS_URL") ?? "https://packs.example/";
+        private static readonly string CPItemsListUrl_new = PacksUrl + "_CloudPackList.tsv";
         /// <summary>
         /// Folder holding one icon per SKU prefix, stored on the server as prefix.png.
         /// </summary>
-        private const string IconUrl_new = "https://packs.example/_Icons/";
+        private static readonly string IconUrl_new = PacksUrl + "_Icons/";
         /// <summary>
         /// Root under which each item has a folder named after it, holding files named after it
         /// with different extensions.
         /// </summary>
-        const string DBUrl = "https://packs.example/";
-        const string NewsUrl = "https://packs.example/_RSS/2020.85.xml";
+        static readonly string DBUrl = PacksUrl;
+        static readonly string NewsUrl = PacksUrl + "_RSS/2020.85.xml";
         /// <summary>
         /// Single archive of all icons and images, unpacked into the working folder by
         /// DownloadImageZipFromCloudPacks.
         /// </summary>
-        const string ImageUrl = "https://packs.example/_Icons/_Icons_Images.zip";
+        static readonly string ImageUrl = PacksUrl + "_Icons/_Icons_Images.zip";
         /// <summary>
         /// Zipped master database; DownloadMasterDB expects it to unpack to a file named master.db.
         /// </summary>
-        const string MasterDBUrl = "https://packs.example/_MasterDB.zip";
+        static readonly string MasterDBUrl = PacksUrl + "_MasterDB.zip";
         /// <summary>
         /// Null until a DownloadItems call parses rows; holds only parent items, and each further
         /// edition sits in its parent's Child_Items.
@@ -442,7 +443,7 @@ namespace CloudPackManager.Services
         /// </summary>
         public string DownloadEULAFromCloudPacks(string name)
         {
-            string path = "https://packs.example/_EULA/" + name + ".rtf";
+            string path = PacksUrl + "_EULA/" + name + ".rtf";
             string fullPath = System.IO.Path.Combine(Assistant.GetEULAPath(WPServer.Instance.Token.id), name + ".rtf");
             try
             {

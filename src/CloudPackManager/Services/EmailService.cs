@@ -17,9 +17,9 @@ namespace CloudPackManager.Services
             }
         }
 
-        const int Port = 587;
+        static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("CPM_MAIL_PORT") ?? "587");
         const int Timeout = 10000;
-        const string Host = "in-v3.mailjet.com";
+        static readonly string Host = Environment.GetEnvironmentVariable("CPM_MAIL_HOST") ?? "in-v3.mailjet.com";
 
         public string ToEmail { get; set; }
         public string FromEmail { get; set; }

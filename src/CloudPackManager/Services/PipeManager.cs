@@ -1,3 +1,4 @@
+using CloudPackManager.Enums;
 using CloudPackManager.Pipe;
 using System;
 

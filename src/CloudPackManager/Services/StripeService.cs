@@ -19,6 +19,9 @@ namespace CloudPackManager.Services
         public void Init()
         {
             StripeConfiguration.ApiKey = WPServer.Instance.GetSTMetadata();
+            string billingUrl = Environment.GetEnvironmentVariable("CPM_BILLING_URL");
+            if (!string.IsNullOrEmpty(billingUrl))
+                StripeConfiguration.StripeClient = new StripeClient(StripeConfiguration.ApiKey, apiBase: billingUrl);
         }
 
         public void Clear()
@@ -61,8 +64,8 @@ namespace CloudPackManager.Services
             var cardOptions = new TokenCardOptions
             {
                 Number = cardNumber,
-                ExpYear = int.Parse(expYear),
-                ExpMonth = int.Parse(expMonth),
+                ExpYear = int.Parse(expYear).ToString(),
+                ExpMonth = int.Parse(expMonth).ToString(),
                 Cvc = cvc,
                 Name = nameOnCard
             };
@@ -190,7 +193,7 @@ namespace CloudPackManager.Services
                 var options = new InvoiceItemCreateOptions
                 {
                     Customer = customerId,
-                    Price = price.Id,
+                    Pricing = new InvoiceItemPricingOptions { Price = price.Id },
                 };
                 var itemService = new InvoiceItemService();
                 InvoiceItem item = itemService.Create(options);

@@ -4,7 +4,6 @@ using System.Text;
 using System.Web;
 using Avalonia.Threading;
 using CloudPackManager.Models;
-using Interpreter2010;
 using Newtonsoft.Json;
 using ReactiveUI;
 using Convert = System.Convert;
@@ -13,8 +12,9 @@ namespace CloudPackManager.Services
 {
     public class WPServer
     {
-        private const string url = "https://www.packstore.example/index.php/wp-json/cp";
-        private const string old_url = "https://www.packstore.example/index.php/wp-json/license";
+        static readonly string StoreUrl = Environment.GetEnvironmentVariable("CPM_STORE_URL") ?? "https://www.packstore.example/index.php/wp-json";
+        private static readonly string url = StoreUrl + "/cp";
+        private static readonly string old_url = StoreUrl + "/license";
 
         public static WPServer Instance = new WPServer();
 

@@ -1777,7 +1777,7 @@ namespace CloudPackManager.Views
                 // which includes the download and working paths. Any other state sends
                 // REQUEST_ADDTODB without local paths, so the host uses the online source.
                 DownloadMissingState state = Assistant.IsMissing(item.PacksItem.downloadpath, item.PacksItem.total_file_count, 0.1, 0.7);
-                if (state == DownloadMissingState.None)
+                if (state == DownloadMissingState.Normal)
                 {
                     string downloadpath = item.PacksItem.downloadpath;
                     string working_path = Assistant.GetWorkingPath();
@@ -1914,7 +1914,7 @@ namespace CloudPackManager.Views
                         purchased_date = purchasedItem.date_purchased.ToString("yyyy-MM-dd");
 
                     DownloadMissingState state = Assistant.IsMissing(selItem.PacksItem.downloadpath, selItem.PacksItem.total_file_count, 0.1, 0.7);
-                    if (state == DownloadMissingState.None)
+                    if (state == DownloadMissingState.Normal)
                     {
                         string downloadpath = selItem.PacksItem.downloadpath;
                         string working_path = Assistant.GetWorkingPath();

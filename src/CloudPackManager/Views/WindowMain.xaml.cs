@@ -1,5 +1,5 @@
 /*
- * Loads the window's markup on construction, then binds this instance into AvaloniaLocator.
+ * Loads the window's markup on construction, then keeps the first instance in First.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -10,15 +10,17 @@ namespace CloudPackManager.Views
 {
     public class WindowMain : Window
     {
+        public static WindowMain First;
+
         public WindowMain()
         {
             InitializeComponent();
 
             // Later instances leave the first binding untouched, so lookups keep returning the
             // earliest window.
-            if (AvaloniaLocator.Current.GetService<WindowMain>() == null)
+            if (First == null)
             {
-                AvaloniaLocator.CurrentMutable.Bind<WindowMain>().ToConstant(this);
+                First = this;
             }
         }
 

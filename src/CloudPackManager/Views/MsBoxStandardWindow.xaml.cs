@@ -1,0 +1,21 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using CloudPackManager.Enums;
+
+namespace CloudPackManager.Views
+{
+    /// <summary>A message box with standard buttons; ButtonResult holds the one pressed.</summary>
+    public class MsBoxStandardWindow : Window
+    {
+        public ButtonResult ButtonResult { get; set; } = ButtonResult.None;
+
+        public MsBoxStandardWindow() : this(Style.None) { }
+
+        public MsBoxStandardWindow(Style style)
+        {
+            AvaloniaXamlLoader.Load(this);
+            if (style == Style.DarkMode)
+                RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
+        }
+    }
+}

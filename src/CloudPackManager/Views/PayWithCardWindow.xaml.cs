@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace CloudPackManager.Views
+{
+    /// <summary>The payment window for one pack: EULA, card and Pay.</summary>
+    public class PayWithCardWindow : Window
+    {
+        public PayWithCardWindow()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

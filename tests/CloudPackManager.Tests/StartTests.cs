@@ -1,0 +1,44 @@
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using CloudPackManager.Views;
+using Xunit;
+
+namespace CloudPackManager.Tests
+{
+    public class StartTests
+    {
+        static IClassicDesktopStyleApplicationLifetime StartApp(params string[] args)
+        {
+            Assistant.IsFromBH = false;
+            Program.ReadArguments(args);
+            Application.Current.OnFrameworkInitializationCompleted();
+            return TestApp.Desktop;
+        }
+
+        [AvaloniaFact]
+        public void Start_opens_MainWindow_with_its_pages()
+        {
+            var desktop = StartApp();
+
+            var window = Assert.IsType<MainWindow>(desktop.MainWindow);
+            window.Show();
+            var headers = window.FindControl<TabControl>("SideBar").Items.Cast<TabItem>()
+                .Select(t => string.Concat(t.GetLogicalDescendants().OfType<TextBlock>().Select(x => x.Text).Take(1)));
+            Assert.Equal(new[] { "Manager", "Store", "Sign In", "Options", "About", "Contact", "Cart", "Admin" }, headers);
+            window.Close();
+        }
+
+        [AvaloniaFact]
+        public void Start_for_the_host_opens_WindowMain()
+        {
+            var desktop = StartApp("--from-bh");
+
+            Assert.IsType<WindowMain>(desktop.MainWindow);
+            Assistant.IsFromBH = false;
+        }
+    }
+}

@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.ReactiveUI;
+using CloudPackManager;
+
+[assembly: AvaloniaTestApplication(typeof(CloudPackManager.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CloudPackManager.Tests
+{
+    /// <summary>
+    /// Starts the program's App on Avalonia's headless platform, with the stand-ins from stubs/
+    /// as its servers and a fresh working folder, the way stubs/start.sh points a real run at them.
+    /// </summary>
+    public static class TestApp
+    {
+        public const string BaseUrl = "http://127.0.0.1:5180";
+        public const int MailPort = 2625;
+        public static string Work;
+        static Process standIns;
+        /// <summary>The desktop lifetime that Program's start gives App.</summary>
+        public static ClassicDesktopStyleApplicationLifetime Desktop;
+
+        public static AppBuilder BuildAvaloniaApp()
+        {
+            Work = Path.Combine(Path.GetTempPath(), "cpm-tests-" + Environment.ProcessId);
+            Directory.CreateDirectory(Path.Combine(Work, "config"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Work, "config"));
+            Environment.SetEnvironmentVariable("CPM_CHECK_URL", BaseUrl + "/");
+            Environment.SetEnvironmentVariable("CPM_PACKS_URL", BaseUrl + "/packs/");
+            Environment.SetEnvironmentVariable("CPM_STORE_URL", BaseUrl + "/store");
+            Environment.SetEnvironmentVariable("CPM_BILLING_URL", BaseUrl + "/billing");
+            Environment.SetEnvironmentVariable("CPM_MAIL_HOST", "127.0.0.1");
+            Environment.SetEnvironmentVariable("CPM_MAIL_PORT", MailPort.ToString());
+            StartStandIns();
+            Assistant.CreateWorkingDirectory();
+            Assistant.InitLogFile();
+            var builder = AppBuilder.Configure<App>()
+                .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+                .UseReactiveUI();
+            // As StartWithClassicDesktopLifetime does, the builder hands App a desktop lifetime.
+            var lifetime = typeof(AppBuilder).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                .First(f => f.FieldType == typeof(IApplicationLifetime));
+            return builder.AfterPlatformServicesSetup(b => lifetime.SetValue(b, Desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown }));
+        }
+
+        public static string RepoRoot()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "CloudPackManager.slnx")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        static void StartStandIns()
+        {
+            string dll = Path.Combine(RepoRoot(), "stubs", "StandIns", "bin", "Debug", "net10.0", "StandIns.dll");
+            var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+            foreach (var a in new[] { dll, "--urls", BaseUrl, "--work", Path.Combine(Work, "standins"), "--smtp-port", MailPort.ToString() })
+                info.ArgumentList.Add(a);
+            standIns = Process.Start(info);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { standIns.Kill(true); } catch { } };
+            using var http = new HttpClient();
+            for (int i = 0; i < 300; i++)
+            {
+                try { if (http.GetAsync(BaseUrl + "/").Result.IsSuccessStatusCode) return; }
+                catch { }
+                Thread.Sleep(100);
+            }
+            throw new Exception("The stand-ins did not start");
+        }
+
+        /// <summary>Asks the stand-ins over HTTP, as a person with curl would.</summary>
+        public static string Get(string path)
+        {
+            using var http = new HttpClient();
+            return http.GetStringAsync(BaseUrl + path).Result;
+        }
+    }
+}
