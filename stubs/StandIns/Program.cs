@@ -47,6 +47,15 @@ var host = new BhHost(work);
 var app = builder.Build();
 var stop = app.Lifetime.ApplicationStopping;
 
+// Every request with its answer's status goes to <work>/requests.log (password values hidden).
+var requestLog = Path.Combine(work, "requests.log");
+app.Use(async (ctx, next) =>
+{
+    await next();
+    var query = System.Text.RegularExpressions.Regex.Replace(ctx.Request.QueryString.Value ?? "", "(password=)[^&]*", "$1***");
+    lock (requestLog) File.AppendAllText(requestLog, $"{DateTime.Now:HH:mm:ss.fff} {ctx.Request.Method} {ctx.Request.Path}{query} -> {ctx.Response.StatusCode}\n");
+});
+
 app.MapGet("/", () => Results.Text("CloudPackManager stand-ins: /packs/ /store/cp/ /billing/v1/ /mail /host/log\n"));
 
 // Packs host: files that follow the data are rewritten before being served; all else is static.

@@ -23,8 +23,10 @@ namespace CloudPackManager.Tests
     /// </summary>
     public static class TestApp
     {
-        public const string BaseUrl = "http://127.0.0.1:5180";
-        public const int MailPort = 2625;
+        /// <summary>CPM_TEST_PORT moves the stand-ins, so that two checkouts can run their tests at once (with TMPDIR set apart too, for the pipe).</summary>
+        static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("CPM_TEST_PORT") ?? "5180");
+        public static readonly string BaseUrl = "http://127.0.0.1:" + Port;
+        public static readonly int MailPort = Port - 2555;
         public static string Work;
         static Process standIns;
         /// <summary>The desktop lifetime that Program's start gives App.</summary>
