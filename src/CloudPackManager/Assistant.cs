@@ -168,7 +168,7 @@ namespace CloudPackManager
         {
             int indent = 42;
             char ch = '\\';
-            if (IsMacOS())
+            if (Path.DirectorySeparatorChar == '/')
                 ch = '/';
             List<string> points = path.Split(ch).ToList();
 
