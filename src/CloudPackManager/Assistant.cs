@@ -562,7 +562,7 @@ namespace CloudPackManager
             }
             else
             {
-                path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
                 path = Path.Combine(path, "ElveZo Inc", "CPM");
             }
 

@@ -15,6 +15,8 @@ namespace CloudPackManager.Tests
         {
             Assistant.IsFromBH = false;
             Program.ReadArguments(args);
+            // The headless session already ran App's start once while setting up; start again from scratch.
+            TestApp.Desktop.MainWindow = null;
             Application.Current.OnFrameworkInitializationCompleted();
             return TestApp.Desktop;
         }
@@ -30,6 +32,27 @@ namespace CloudPackManager.Tests
                 .Select(t => string.Concat(t.GetLogicalDescendants().OfType<TextBlock>().Select(x => x.Text).Take(1)));
             Assert.Equal(new[] { "Manager", "Store", "Sign In", "Options", "About", "Contact", "Cart", "Admin" }, headers);
             window.Close();
+        }
+
+        [AvaloniaFact]
+        public void Start_without_connection_shows_the_offline_box_and_no_main_window()
+        {
+            System.Environment.SetEnvironmentVariable("CPM_CHECK_URL", "http://127.0.0.1:9/");
+            try
+            {
+                var opened = new System.Collections.Generic.List<Window>();
+                Window.WindowOpenedEvent.AddClassHandler<Window>((w, e) => opened.Add(w));
+                var desktop = StartApp();
+
+                Assert.Null(desktop.MainWindow);
+                var box = Assert.Single(opened.OfType<MsBoxStandardWindow>());
+                Assert.Contains(box.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text.StartsWith("The Internet looks to be disconnect"));
+                box.Close();
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("CPM_CHECK_URL", TestApp.BaseUrl + "/");
+            }
         }
 
         [AvaloniaFact]
