@@ -20,8 +20,9 @@ namespace CloudPackManager.Services
         {
             StripeConfiguration.ApiKey = WPServer.Instance.GetSTMetadata();
             string billingUrl = Environment.GetEnvironmentVariable("CPM_BILLING_URL");
+            // Stripe.net refuses a key with white space before sending it; the billing server judges the key.
             if (!string.IsNullOrEmpty(billingUrl))
-                StripeConfiguration.StripeClient = new StripeClient(StripeConfiguration.ApiKey, apiBase: billingUrl);
+                StripeConfiguration.StripeClient = new StripeClient(Uri.EscapeDataString(StripeConfiguration.ApiKey), apiBase: billingUrl);
         }
 
         public void Clear()
