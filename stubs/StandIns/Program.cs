@@ -10,6 +10,7 @@
 //   --data DIR / STANDINS_DATA          data/ beside the program
 //   --smtp-port N / CPM_MAIL_PORT       2525
 //   --cert PEM --key PEM / STANDINS_CERT, STANDINS_KEY   certificate for STARTTLS (none: no TLS)
+//   --parent-pid N                      stop when process N has ended (the tests start it so)
 using Microsoft.Extensions.FileProviders;
 using Microsoft.AspNetCore.StaticFiles;
 using StandIns;
@@ -102,4 +103,14 @@ _ = Task.Run(() => host.Run(stop));
 
 app.Lifetime.ApplicationStarted.Register(() =>
     Console.WriteLine($"StandIns ready: http {baseUrl}, smtp 127.0.0.1:{smtpPort}{(cert != null ? " (STARTTLS)" : "")}, pipe BH2LMSERVER, work {work}"));
+string parent = Opt("parent-pid", "STANDINS_PARENT_PID", null);
+if (parent != null)
+    _ = Task.Run(async () =>
+    {
+        while (!stop.IsCancellationRequested)
+        {
+            try { System.Diagnostics.Process.GetProcessById(int.Parse(parent)); } catch (ArgumentException) { app.Lifetime.StopApplication(); }
+            await Task.Delay(1000);
+        }
+    });
 app.Run();

@@ -27,11 +27,9 @@ namespace CloudPackManager.Tests
             var desktop = StartApp();
 
             var window = Assert.IsType<MainWindow>(desktop.MainWindow);
-            window.Show();
             var headers = window.FindControl<TabControl>("SideBar").Items.Cast<TabItem>()
                 .Select(t => string.Concat(t.GetLogicalDescendants().OfType<TextBlock>().Select(x => x.Text).Take(1)));
             Assert.Equal(new[] { "Manager", "Store", "Sign In", "Options", "About", "Contact", "Cart", "Admin" }, headers);
-            window.Close();
         }
 
         [AvaloniaFact]

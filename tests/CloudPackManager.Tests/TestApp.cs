@@ -67,11 +67,16 @@ namespace CloudPackManager.Tests
         {
             string dll = Path.Combine(RepoRoot(), "stubs", "StandIns", "bin", "Debug", "net10.0", "StandIns.dll");
             var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-            foreach (var a in new[] { dll, "--urls", BaseUrl, "--work", Path.Combine(Work, "standins"), "--smtp-port", MailPort.ToString() })
+            foreach (var a in new[] { dll, "--urls", BaseUrl, "--work", Path.Combine(Work, "standins"), "--smtp-port", MailPort.ToString(), "--parent-pid", Environment.ProcessId.ToString() })
                 info.ArgumentList.Add(a);
-            standIns = Process.Start(info);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { standIns.Kill(true); } catch { } };
             using var http = new HttpClient();
+            try
+            {
+                http.GetAsync(BaseUrl + "/").Wait();
+                throw new Exception("Something already answers on " + BaseUrl + "; set CPM_TEST_PORT");
+            }
+            catch (AggregateException) { }
+            standIns = Process.Start(info);
             for (int i = 0; i < 300; i++)
             {
                 try { if (http.GetAsync(BaseUrl + "/").Result.IsSuccessStatusCode) return; }
@@ -79,6 +84,25 @@ namespace CloudPackManager.Tests
                 Thread.Sleep(100);
             }
             throw new Exception("The stand-ins did not start");
+        }
+
+        /// <summary>Runs the UI thread's jobs until the condition holds, or fails after the timeout.</summary>
+        public static void Until(Func<bool> condition, int seconds = 20)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("condition not met");
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>Sends a line to the program as the host stand-in does.</summary>
+        public static void HostSend(string line)
+        {
+            using var http = new HttpClient();
+            http.PostAsync(BaseUrl + "/host/send", new StringContent(line)).Result.EnsureSuccessStatusCode();
         }
 
         /// <summary>Asks the stand-ins over HTTP, as a person with curl would.</summary>
