@@ -61,5 +61,18 @@ namespace CloudPackManager.Tests
             Assert.IsType<WindowMain>(desktop.MainWindow);
             Assistant.IsFromBH = false;
         }
+    
+        [Fact]
+        public void macOS_start_sets_the_activation_policy_from_auto_launch()
+        {
+            // What App.DoWork does on macOS, run against the MonoMac stand-in.
+            MonoMac.AppKit.NSApplication.Init();
+            MonoMac.AppKit.NSApplication.SharedApplication.Delegate = new AppDelegate(true);
+            Assert.Equal(MonoMac.AppKit.NSApplicationActivationPolicy.Accessory, MonoMac.AppKit.NSApplication.SharedApplication.ActivationPolicy);
+
+            MonoMac.AppKit.NSApplication.SharedApplication.Delegate = new AppDelegate(false);
+            Assert.Equal(MonoMac.AppKit.NSApplicationActivationPolicy.Regular, MonoMac.AppKit.NSApplication.SharedApplication.ActivationPolicy);
+            Assert.True(MonoMac.AppKit.NSRunningApplication.CurrentApplication.Active);
+        }
     }
 }

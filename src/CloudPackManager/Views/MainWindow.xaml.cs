@@ -290,7 +290,7 @@ namespace CloudPackManager.Views
                 // the app as idle.
                 DownloadManager = null;
             }
-            else if (isClosable && Assistant.IsFromBH)
+            else if (isClosable)
             {
                 Assistant.LogToFile("MainWindow_Closing: 03");
                 e.Cancel = false;
