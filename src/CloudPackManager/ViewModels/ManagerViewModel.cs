@@ -146,6 +146,9 @@ namespace CloudPackManager.ViewModels
         public void UpdateSelection()
         {
             var item = SelectedItem;
+            // The local copy is looked at again whenever a pack is selected.
+            if (item != null)
+                UpdateStatus(item);
             var cp = item?.PacksItem;
             bool local = cp != null && !string.IsNullOrEmpty(cp.downloadpath);
             SelectedTitle = item?.Title ?? "";

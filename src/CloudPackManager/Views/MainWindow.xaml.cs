@@ -1281,8 +1281,8 @@ namespace CloudPackManager.Views
                     ManagerViewModel.Instance.RemainingState = _download_item.PacksItem.download_count.ToString();
                     // The tag reverts to the purchase date taken from the user's purchased-items
                     // list.
-                    var date = CloudPackManager.Services.WPServer.Instance.Purchased_Items.cloudpacks.Where(x => x.SKU == _download_item.PacksItem.SKU).FirstOrDefault().date_purchased;
-                    _download_item.Tag = "Purchased: " + date.ToShortDateString();
+                    var date = CloudPackManager.Services.WPServer.Instance.Purchased_Items.cloudpacks.Where(x => x.SKU == _download_item.PacksItem.SKU).FirstOrDefault()?.date_purchased;
+                    _download_item.Tag = date == null ? "Free" : "Purchased: " + date.Value.ToShortDateString();
                     _download_item.TagTip = "";
                     _download_item.IsVisibleTagImg = false;
 
