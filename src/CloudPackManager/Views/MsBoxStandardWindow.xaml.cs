@@ -14,6 +14,8 @@ namespace CloudPackManager.Views
         public MsBoxStandardWindow(Style style)
         {
             AvaloniaXamlLoader.Load(this);
+            // Each button carries its result in Tag.
+            AddHandler(Button.ClickEvent, (s, e) => ((ViewModels.MsBoxStandardViewModel)DataContext).ButtonClick((string)((Button)e.Source).Tag));
             if (style == Style.DarkMode)
                 RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
         }
