@@ -231,11 +231,58 @@ namespace CloudPackManager.ViewModels
         {
             Instance = this;
         }
+        /// <summary>
+        /// Rebuilds UnPurchasedItems from the catalogue: the priced packs (the same rule as the
+        /// purchased list) that are not in the selected user's record and whose manufacturer or
+        /// name contains the filter, ignoring case. An empty filter lists them all.
+        /// </summary>
         public void UpdateUnPurchasedList(string filter) 
         {
+            UnPurchasedItems.Clear();
+
+            PurchasedItemList info = All_Purchased_Item.Where(x => x.id == SelectedUser?.id).FirstOrDefault();
+
+            foreach (CloudPacksItem meta in CloudPacksServer.Instance.GetAllItems())
+            {
+                float this_price = 0;
+                if (meta.price != null && float.TryParse(meta.price, out this_price) && this_price > 0
+                    && (info == null || !info.cloudpacks.Any(x => x.SKU == meta.SKU))
+                    && (meta.company + " " + meta.library_name).ToLower().Contains(filter.ToLower()))
+                {
+                    var new_item = new CPItemViewModel
+                    {
+                        Id = meta.Id,
+                        Title = meta.library_name,
+                        ImageUri = meta.image_uri,
+                        SourceNames = meta.SKU,
+                        Description = meta.short_description,
+                        Price = meta.price,
+                        Tag = meta.company,
+                        Company = meta.company,
+                        Library_Title = meta.library_title,
+                        AddToNewDB = false,
+                        Other = "",
+                        PacksItem = meta,
+                        PromoText = meta.promo_text,
+                        Library_Name = meta.library_name
+                    };
+                    UnPurchasedItems.Add(new_item);
+                }
+            }
         }
+        /// <summary>
+        /// Rebuilds Users from All_Users, keeping the users whose id, name or email (as the list
+        /// shows them) contain the filter, ignoring case.
+        /// </summary>
         public void UpdateUsersList(string filter)
         {
+            Users.Clear();
+            foreach (var info in All_Users)
+            {
+                var user = new UserModel { id = info.id, email = info.email, name = info.name };
+                if (user.ToString().ToLower().Contains(filter.ToLower()))
+                    Users.Add(user);
+            }
         }
 
     }

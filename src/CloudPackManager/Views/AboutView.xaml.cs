@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using CloudPackManager.ViewModels;
 
 namespace CloudPackManager.Views
 {
@@ -8,6 +9,8 @@ namespace CloudPackManager.Views
         public AboutView()
         {
             AvaloniaXamlLoader.Load(this);
+            // The quote button opens the Contact page (tab 5), where the quote mail is written.
+            this.FindControl<Button>("btnQuote").Click += (s, e) => MainWindowViewModel.Instance.SelTab = 5;
         }
     }
 }

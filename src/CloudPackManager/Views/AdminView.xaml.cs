@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
+using CloudPackManager.ViewModels;
 
 namespace CloudPackManager.Views
 {
@@ -8,6 +9,9 @@ namespace CloudPackManager.Views
         public AdminView()
         {
             AvaloniaXamlLoader.Load(this);
+            // Each search field filters its list as keys are typed in it.
+            this.FindControl<TextBox>("txtSearchUser").KeyUp += (s, e) => AdminViewModel.Instance.UpdateUsersList(((TextBox)s).Text ?? "");
+            this.FindControl<TextBox>("txtSearchMan").KeyUp += (s, e) => AdminViewModel.Instance.UpdateUnPurchasedList(((TextBox)s).Text ?? "");
         }
     }
 }
