@@ -1626,6 +1626,7 @@ namespace CloudPackManager.Views
                 ManagerViewModel.Instance.SelectedTitle2 = "";
                 ManagerViewModel.Instance.SelectedTitle3 = "";
                 ManagerViewModel.Instance.SignInState = "Not Logged In!";
+                OptionViewModel.Instance.IsSignedIn = false;
                 PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_SIGNEDOUT.ToString());
                 // The password is kept in memory only when keep-me is on, so the next launch can
                 // sign in again.
