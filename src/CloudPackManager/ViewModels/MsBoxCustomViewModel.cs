@@ -21,7 +21,7 @@ namespace CloudPackManager.ViewModels
             ButtonDefinitions = @params.ButtonDefinitions;
         }
 
-        public void ButtonClick(object parameter)
+        public void ButtonClick(string parameter)
         {
             foreach (var def in ButtonDefinitions)
             {

@@ -30,9 +30,9 @@ namespace CloudPackManager.ViewModels
             IsCancelShowed = buttons == ButtonEnum.OkCancel || buttons == ButtonEnum.YesNoCancel;
         }
 
-        public void ButtonClick(object parameter)
+        public void ButtonClick(string parameter)
         {
-            _window.ButtonResult = Enum.Parse<ButtonResult>(parameter.ToString().Trim(), true);
+            _window.ButtonResult = Enum.Parse<ButtonResult>(parameter.Trim(), true);
             _window.Close();
         }
     }
