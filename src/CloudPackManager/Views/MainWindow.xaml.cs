@@ -212,6 +212,8 @@ namespace CloudPackManager.Views
                     return;
                 }
 
+                // The close waits for the answer: it is closed again below once the download is cleaned up.
+                e.Cancel = true;
                 var result = await CloudPackManager.MessageBoxManager
                    .GetMessageBoxStandardWindow(new MessageBoxStandardParams
                    {
@@ -251,6 +253,7 @@ namespace CloudPackManager.Views
                 // Clears both flags so a later close attempt does not prompt again.
                 ManagerViewModel.Instance.IsDownloading = false;
                 MainWindowViewModel.Instance.IsDownloadPaused = false;
+                Close();
             }
             else if (DownloadManager != null && DownloadManager.IsDwonloading)
             {
@@ -263,6 +266,8 @@ namespace CloudPackManager.Views
                     return;
                 }
 
+                // The close waits for the answer: it is closed again below once the download is cleaned up.
+                e.Cancel = true;
                 var result = await CloudPackManager.MessageBoxManager
                    .GetMessageBoxStandardWindow(new MessageBoxStandardParams
                    {
@@ -289,6 +294,7 @@ namespace CloudPackManager.Views
                 // Dropping the manager makes REQUEST_ISDOWNLOADING and later close attempts treat
                 // the app as idle.
                 DownloadManager = null;
+                Close();
             }
             else if (isClosable)
             {
