@@ -226,6 +226,67 @@ namespace CloudPackManager.Tests
             Assert.Equal(("", 1, "Free"), (item.PacksItem.downloadpath, item.PacksItem.download_count, item.Tag));
             Select("FRE-001", 3);
         }
+
+        static string[] Log() => TestApp.Get("/host/log").Split('\n');
+
+        /// <summary>Sends a host command and waits for the answer that starts with the given text.</summary>
+        static string Ask(string line, string answer)
+        {
+            int before = Log().Length;
+            TestApp.HostSend(line);
+            string found = null;
+            TestApp.Until(() => (found = Log().Skip(before - 1).FirstOrDefault(l => l.StartsWith(answer))) != null);
+            return found;
+        }
+
+        [AvaloniaFact]
+        public void Host_asks_whether_a_pack_can_be_localized()
+        {
+            Select("DRM-0001B", 0);
+            Assert.Equal("RESPONSE_ISDOWNLOADING_0:::DrumKitOneB", Ask("REQUEST_ISDOWNLOADING:::DRM-0001B", "RESPONSE_ISDOWNLOADING"));
+            Select("WHO-0001", 2);
+            Assert.Equal("RESPONSE_ISDOWNLOADING_NO:::WhooshMotion:::WHO-0001", Ask("REQUEST_ISDOWNLOADING:::WHO-0001", "RESPONSE_ISDOWNLOADING"));
+            Assert.Equal("RESPONSE_ISDOWNLOADING_0:::", Ask("REQUEST_ISDOWNLOADING:::NOT-0000", "RESPONSE_ISDOWNLOADING"));
+            Vm.IsDownloading = true;
+            Assert.Equal("RESPONSE_ISDOWNLOADING_YES", Ask("REQUEST_ISDOWNLOADING:::WHO-0001", "RESPONSE_ISDOWNLOADING"));
+            Vm.IsDownloading = false;
+        }
+
+        [AvaloniaFact]
+        public void Host_localizes_a_pack_and_releases_only_its_own_folder()
+        {
+            Select("WHO-0001", 3);
+            string path = Path.Combine(lib, "WhooshMotion");
+            Assert.Equal("RESPONSE_LOCALIZE:::WHO-0001:::" + path, Ask("REQUEST_LOCALIZE:::WHO-0001", "RESPONSE_LOCALIZE:::"));
+            Assert.Contains("RESPONSE_LOCALIZE_PROGRESS:::WHO-0001:::100", Log());
+            Assert.Equal(6, Directory.GetFiles(path, "*.wav", SearchOption.AllDirectories).Length);
+            Assert.Equal(2, DatabaseManager.Instance.Items.Single(x => x.SKU == "WHO-0001").download_count);
+
+            // Another folder is refused: nothing is deleted and the next answer is the next command's.
+            int mark = Log().Length;
+            TestApp.HostSend("REQUEST_RELEASE:::WHO-0001:::" + lib);
+            Ask("REQUEST_ISDOWNLOADING:::WHO-0001", "RESPONSE_ISDOWNLOADING_NO");
+            Assert.DoesNotContain(Log().Skip(mark), l => l.StartsWith("RESPONSE_RELEASE"));
+            Assert.Equal(6, Directory.GetFiles(path, "*.wav", SearchOption.AllDirectories).Length);
+
+            Assert.StartsWith("RESPONSE_RELEASE:::WHO-0001:::", Ask("REQUEST_RELEASE:::WHO-0001:::" + path, "RESPONSE_RELEASE"));
+            Assert.False(Directory.Exists(path));
+            TestApp.Until(() => DatabaseManager.Instance.Items.Single(x => x.SKU == "WHO-0001").download_count == 3);
+        }
+
+        [AvaloniaFact]
+        public void Host_release_with_many_files_missing_waits_for_the_host_and_refunds_nothing()
+        {
+            string path = LocalCopy(Path.Combine(lib, "WhooshMotion"), 2);
+            Select("WHO-0001", 2, path, 10);
+
+            Assert.Equal("RESPONSE_RELEASE_MISSING:::WHO-0001:::" + path, Ask("REQUEST_RELEASE:::WHO-0001:::" + path, "RESPONSE_RELEASE"));
+            Assert.Equal(2, Directory.GetFiles(path, "*.wav", SearchOption.AllDirectories).Length);
+
+            Ask("REQUEST_RELEASE_MISSING_OK:::WHO-0001:::" + path, "RESPONSE_RELEASE:::");
+            Assert.False(Directory.Exists(path));
+            Assert.Equal(2, DatabaseManager.Instance.Items.Single(x => x.SKU == "WHO-0001").download_count);
+        }
     }
 
     public class MissingStateTests
@@ -247,5 +308,6 @@ namespace CloudPackManager.Tests
             }
             Assert.Equal(state, Assistant.IsMissing(dir, total, 0.1, 0.7));
         }
+    
     }
 }
