@@ -1,5 +1,9 @@
 using System.Collections.ObjectModel;
+using System.Linq;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using CloudPackManager.Models;
+using CloudPackManager.Services;
 using ReactiveUI;
 
 namespace CloudPackManager.ViewModels
@@ -12,9 +16,21 @@ namespace CloudPackManager.ViewModels
         public ObservableCollection<CPItemViewModel> Items { get; } = new ObservableCollection<CPItemViewModel>();
 
         CPItemViewModel _SelectedItem;
-        public CPItemViewModel SelectedItem { get => _SelectedItem; set => this.RaiseAndSetIfChanged(ref _SelectedItem, value); }
+        /// <summary>Selecting a pack shows its edition A.</summary>
+        public CPItemViewModel SelectedItem { get => _SelectedItem; set { this.RaiseAndSetIfChanged(ref _SelectedItem, value); SelectedVersion = 0; } }
         int _SelectedVersion;
-        public int SelectedVersion { get => _SelectedVersion; set => this.RaiseAndSetIfChanged(ref _SelectedVersion, value); }
+        /// <summary>0 shows the pack itself (edition A), 1 its first child (edition B).</summary>
+        public int SelectedVersion { get => _SelectedVersion; set { this.RaiseAndSetIfChanged(ref _SelectedVersion, value); ShowSelected(); } }
+        Bitmap _SelectedImage;
+        public Bitmap SelectedImage { get => _SelectedImage; set => this.RaiseAndSetIfChanged(ref _SelectedImage, value); }
+        string _SelectedTitle = "";
+        public string SelectedTitle { get => _SelectedTitle; set => this.RaiseAndSetIfChanged(ref _SelectedTitle, value); }
+        string _SelectedTitle2 = "";
+        public string SelectedTitle2 { get => _SelectedTitle2; set => this.RaiseAndSetIfChanged(ref _SelectedTitle2, value); }
+        string _SelectedTitle3 = "";
+        public string SelectedTitle3 { get => _SelectedTitle3; set => this.RaiseAndSetIfChanged(ref _SelectedTitle3, value); }
+        bool _IsVisibleVersion;
+        public bool IsVisibleVersion { get => _IsVisibleVersion; set => this.RaiseAndSetIfChanged(ref _IsVisibleVersion, value); }
         string _PlayPreviewButtonText = "Play Preview";
         public string PlayPreviewButtonText { get => _PlayPreviewButtonText; set => this.RaiseAndSetIfChanged(ref _PlayPreviewButtonText, value); }
         string _ViewInElveZoText = "View in ElveZo";
@@ -37,8 +53,69 @@ namespace CloudPackManager.ViewModels
             Instance = this;
         }
 
+        /// <summary>Lists the catalogue's free packs, then its retail ones; a sale in its window shows its price.</summary>
         public void Init()
         {
+            RemoveAll();
+            if (CloudPacksServer.Instance.Items == null)
+                return;
+
+            foreach (var item in CloudPacksServer.Instance.Free_Items.Concat(CloudPacksServer.Instance.Retail_Items))
+            {
+                string price = Assistant.GetPrice(item);
+                Items.Add(new CPItemViewModel
+                {
+                    Id = item.Id,
+                    Title = item.library_name,
+                    ImageUri = Assistant.GetImageIconFullPath(item.SKU),
+                    SourceNames = item.SKU,
+                    Description = item.short_description,
+                    Price = price,
+                    Tag = price == "0" ? "FREE" : price != item.price ? "SALE $" + price + " (was $" + item.price + ")" : "$" + price,
+                    Company = item.company,
+                    Library_Title = item.library_title,
+                    Library_Name = item.library_name,
+                    Other = "",
+                    PacksItem = item,
+                    PromoText = item.promo_text
+                });
+            }
+        }
+
+        /// <summary>
+        /// Shows the selected edition and its buttons: a free or owned pack can't be bought, and one in
+        /// the cart shows its price as OnAddToCart leaves it.
+        /// </summary>
+        void ShowSelected()
+        {
+            PlayPreviewButtonText = "Play Preview";
+            ViewInElveZoText = "View in ElveZo";
+            ViewInElveZoTextColor = Brushes.White;
+            IsEnabledViewInElveZo = true;
+            if (SelectedItem == null)
+                return;
+
+            IsVisibleVersion = SelectedItem.PacksItem.Child_Items.Count > 0;
+            SelectedItem.IsVersionB = SelectedVersion == 1 && IsVisibleVersion;
+            CloudPacksItem pack = SelectedItem.IsVersionB ? SelectedItem.PacksItem.Child_Items[0] : SelectedItem.PacksItem;
+            string price = Assistant.GetPrice(pack);
+            SelectedImage = Assistant.GetImage(pack.SKU);
+            SelectedTitle = pack.library_title;
+            SelectedTitle2 = pack.company + "  |  " + pack.sound_count + " sounds  |  " + pack.format + " " + pack.sample_rate;
+            SelectedTitle3 = pack.details_long;
+
+            IsEnableBuyButton = false;
+            if (price == "0")
+                BuyButtonText = "Free";
+            else if (WPServer.Instance.IsSignIn && WPServer.Instance.Purchased_Items?.cloudpacks.Any(x => x.SKU == pack.SKU) == true)
+                BuyButtonText = "Purchased";
+            else if (CartViewModel.Instance?.Items.Any(x => x.PacksItem.SKU == SelectedItem.PacksItem.SKU) == true)
+                BuyButtonText = "Price $" + price;
+            else
+            {
+                BuyButtonText = "Buy $" + price;
+                IsEnableBuyButton = true;
+            }
         }
 
         public void RemoveAll()

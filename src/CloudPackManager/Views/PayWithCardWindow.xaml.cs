@@ -9,6 +9,7 @@ namespace CloudPackManager.Views
         public PayWithCardWindow()
         {
             AvaloniaXamlLoader.Load(this);
+            this.FindControl<Button>("btnClose").Click += (s, e) => Close();
         }
     }
 }
