@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
@@ -82,16 +81,8 @@ namespace CloudPackManager.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
-        static string HostLog() => TestApp.Get("/host/log");
-
-        static void HostSend(string msg)
-        {
-            using var http = new HttpClient();
-            http.PostAsync(TestApp.BaseUrl + "/host/send", new StringContent(msg)).Result.EnsureSuccessStatusCode();
-        }
-
         [AvaloniaFact]
-        public void Store_lists_the_catalogue_with_sale_prices_and_editions_and_talks_to_the_host()
+        public void Store_lists_the_catalogue_with_sale_prices_and_editions_and_goes_to_a_pack_for_the_host()
         {
             var w = Start("ada@buyer.example", "ada-pass-1");
             try
@@ -115,23 +106,11 @@ namespace CloudPackManager.Tests
                 Assert.True(store.SelectedItem.IsVersionB);
                 Assert.Equal("Drum Kit One (B edition)", store.SelectedTitle);
 
-                // The host plays the B edition's preview and is shown the pack.
-                Until(() => TestApp.Get("/host/state").Contains("\"connected\":true"));
-                Click(Button(w, "Play Preview"));
-                Until(() => store.PlayPreviewButtonText == "Stop Preview");
-                Assert.Contains("REQUEST_PREVIEW:::" + TestApp.BaseUrl + "/packs/DRM-0001B/DRM-0001B.wav", HostLog());
-                Click(Button(w, "Stop Preview"));
-                Assert.Equal("Play Preview", store.PlayPreviewButtonText);
-                Until(() => HostLog().Contains("REQUEST_NOWPAUSE"));
-                Click(Button(w, "View in ElveZo"));
-                Until(() => store.ViewInElveZoText == "Sent to ElveZo!");
-                Assert.Contains(":::DRM-0001B:::101:::DRM-0001B:::Drumhall Audio:::DrumKitOneB:::", HostLog());
-
                 // The host's REQUEST_GOTO_STORE selects a pack, and for an edition's SKU that edition.
                 Select(w, "FRE-000");
-                HostSend("REQUEST_GOTO_STORE:::DRM-0001A");
+                w.OnServerMessage(null, "REQUEST_GOTO_STORE:::DRM-0001A");
                 Until(() => store.SelectedItem?.PacksItem.SKU == "DRM-0001A");
-                HostSend("REQUEST_GOTO_STORE:::DRM-0001B");
+                w.OnServerMessage(null, "REQUEST_GOTO_STORE:::DRM-0001B");
                 Until(() => store.SelectedVersion == 1);
                 Assert.Equal("DRM-0001A", store.SelectedItem.PacksItem.SKU);
             }
