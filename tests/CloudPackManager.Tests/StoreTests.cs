@@ -223,7 +223,8 @@ namespace CloudPackManager.Tests
         [AvaloniaFact]
         public void A_paid_payment_records_the_purchase()
         {
-            var w = Start("ada@buyer.example", "ada-pass-1");
+            // Cy, an account that no other test uses, since the store stand-in keeps the purchase.
+            var w = Start("cy@buyer.example", "cy-pass-3");
             var requests = new List<string>();
             var listener = new HttpListener();
             int port = TestApp.MailPort + 1000;
@@ -262,9 +263,9 @@ namespace CloudPackManager.Tests
                 Assert.Contains("acct_standin_impactforge", intent);
                 Assert.Contains("amount=998", intent);
                 Assert.Contains("application_fee_amount=249", intent);
-                Assert.Contains("receipt_email=ada%40buyer.example", intent);
+                Assert.Contains("receipt_email=cy%40buyer.example", intent);
                 Assert.Contains(requests, x => x.StartsWith("POST /v1/transfers") && x.Contains("amount=99&"));
-                var bought = WPServer.Instance.GetPurchasedItmes("101").cloudpacks.Single(x => x.SKU == "IMP-201");
+                var bought = WPServer.Instance.GetPurchasedItmes("103").cloudpacks.Single(x => x.SKU == "IMP-201");
                 Assert.Equal(("4.99", "pi_paid", 2), (bought.price, bought.oder_id, bought.quantity));
                 Assert.Contains(DatabaseManager.Instance.GetAllItems(), x => x.SKU == "IMP-201");
             }
