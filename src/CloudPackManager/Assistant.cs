@@ -419,6 +419,7 @@ namespace CloudPackManager
 
         public static void Log(string text, [System.Runtime.CompilerServices.CallerFilePath] String file = "", [System.Runtime.CompilerServices.CallerMemberName] String member = "",[System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
+            LogToFile(text, file, member, line);
         }
 
 
@@ -426,7 +427,9 @@ namespace CloudPackManager
         {
             try
             {
-                LogWriter.WriteLine(string.Format("[{0}]: {1}({2}[{3}]): {4}", DateTime.Now.ToString("yy-MM-dd HH:mm:ss"), Path.GetFileNameWithoutExtension(file), member, line, text));
+                // Worker threads log too, and a StreamWriter takes one writer at a time.
+                lock (LogWriter)
+                    LogWriter.WriteLine(string.Format("[{0}]: {1}({2}[{3}]): {4}", DateTime.Now.ToString("yy-MM-dd HH:mm:ss"), Path.GetFileNameWithoutExtension(file), member, line, text));
             }
             catch
             {

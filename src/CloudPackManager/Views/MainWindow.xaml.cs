@@ -1313,6 +1313,7 @@ namespace CloudPackManager.Views
 
         public void OnPipeException(Exception ex)
         {
+            Assistant.LogToFile(ex.Message);
         }
 
         /// <summary>
