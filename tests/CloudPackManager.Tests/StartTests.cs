@@ -74,5 +74,51 @@ namespace CloudPackManager.Tests
             Assert.Equal(MonoMac.AppKit.NSApplicationActivationPolicy.Regular, MonoMac.AppKit.NSApplication.SharedApplication.ActivationPolicy);
             Assert.True(MonoMac.AppKit.NSRunningApplication.CurrentApplication.Active);
         }
+    
+        static MainWindow Boot()
+        {
+            var window = (MainWindow)StartApp().MainWindow;
+            int inits = TestApp.Get("/host/log").Split('\n').Count(l => l == "INIT_COMPLETED");
+            window.Show();
+            TestApp.Until(() => TestApp.Get("/host/log").Split('\n').Count(l => l == "INIT_COMPLETED") > inits || window.OwnedWindows.Any());
+            return window;
+        }
+
+        [AvaloniaFact]
+        public void Boot_fetches_the_master_db_news_and_catalogue_and_tells_the_host()
+        {
+            var window = Boot();
+            TestApp.Until(() => TestApp.Get("/host/log").Contains("RESPONSE_MASTERDB_DOWNLOADED"));
+
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Assistant.GetWorkingPath(), "master_new.db")));
+            Assert.True(ViewModels.ManagerViewModel.Instance.NewsPanelVisible);
+            Assert.Equal("CloudPacks News", ViewModels.ManagerViewModel.Instance.News_Title);
+            Assert.Contains(ViewModels.StoreViewModel.Instance.Items, x => x.PacksItem.SKU == "WHO-0001");
+            Assert.Contains("REQUEST_EXISTCPINBHDB", TestApp.Get("/host/log"));
+            window.Close();
+        }
+
+        [AvaloniaFact]
+        public void Boot_with_a_kill_notice_shows_it_and_closes()
+        {
+            string news = System.IO.Path.Combine(TestApp.Data, "news.xml"), text = System.IO.File.ReadAllText(news);
+            System.IO.File.WriteAllText(news, text.Replace("<title>CloudPacks News</title>", "<title>kill: This build is retired</title>"));
+            try
+            {
+                var window = Boot();
+                bool closed = false;
+                window.Closed += (s, e) => closed = true;
+                TestApp.Until(() => window.OwnedWindows.OfType<MsBoxStandardWindow>().Any());
+                var box = window.OwnedWindows.OfType<MsBoxStandardWindow>().Single();
+                Assert.Equal(" This build is retired", ((ViewModels.MsBoxStandardViewModel)box.DataContext).ContentHeader);
+                Assert.False(ViewModels.ManagerViewModel.Instance.NewsPanelVisible);
+                box.Close();
+                TestApp.Until(() => closed);
+            }
+            finally
+            {
+                System.IO.File.WriteAllText(news, text);
+            }
+        }
     }
 }

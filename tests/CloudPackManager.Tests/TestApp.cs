@@ -27,7 +27,7 @@ namespace CloudPackManager.Tests
         static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("CPM_TEST_PORT") ?? "5180");
         public static readonly string BaseUrl = "http://127.0.0.1:" + Port;
         public static readonly int MailPort = Port - 2555;
-        public static string Work;
+        public static string Work, Data;
         static Process standIns;
         /// <summary>The desktop lifetime that Program's start gives App.</summary>
         public static ClassicDesktopStyleApplicationLifetime Desktop;
@@ -67,7 +67,12 @@ namespace CloudPackManager.Tests
         {
             string dll = Path.Combine(RepoRoot(), "stubs", "StandIns", "bin", "Debug", "net10.0", "StandIns.dll");
             var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-            foreach (var a in new[] { dll, "--urls", BaseUrl, "--work", Path.Combine(Work, "standins"), "--smtp-port", MailPort.ToString(), "--parent-pid", Environment.ProcessId.ToString() })
+            // The stand-ins' data files are copied, so that a test can change the news.
+            Data = Path.Combine(Work, "data");
+            Directory.CreateDirectory(Data);
+            foreach (var f in Directory.GetFiles(Path.Combine(RepoRoot(), "stubs", "StandIns", "data")))
+                File.Copy(f, Path.Combine(Data, Path.GetFileName(f)));
+            foreach (var a in new[] { dll, "--urls", BaseUrl, "--work", Path.Combine(Work, "standins"), "--data", Data, "--smtp-port", MailPort.ToString(), "--parent-pid", Environment.ProcessId.ToString() })
                 info.ArgumentList.Add(a);
             using var http = new HttpClient();
             try
