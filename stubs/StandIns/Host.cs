@@ -1,6 +1,6 @@
 // Stand-in for the host audio program ("BH", ElveZo): replaces its end of the named pipe
 // BH2LMSERVER. Framing both ways: 4-byte little-endian Int32 byte length, then that many UTF-8
-// bytes. One client at a time. It logs what the program sends, answers the program's requests the
+// bytes. Several programs may connect; the latest one is the one it talks to. It logs what the program sends, answers the program's requests the
 // way MainWindow.OnServerMessage expects, and lets a person or a script send any line
 // (see /host/... in Program.cs).
 using System.IO.Pipes;
@@ -28,31 +28,37 @@ public class BhHost
         if (!OperatingSystem.IsWindows()) File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_BH2LMSERVER")); // stale socket of an earlier run
         while (!stop.IsCancellationRequested)
         {
-            var server = new NamedPipeServerStream("BH2LMSERVER", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try
-            {
-                await server.WaitForConnectionAsync(stop);
-                lock (gate) pipe = server;
-                Log("== program connected");
-                while (true)
-                {
-                    var len = new byte[4];
-                    if (!await ReadAll(server, len, stop)) break;
-                    var body = new byte[BitConverter.ToInt32(len)];
-                    if (!await ReadAll(server, body, stop)) break;
-                    var msg = Encoding.UTF8.GetString(body);
-                    lock (Received) Received.Add(msg);
-                    Log("<- " + msg);
-                    var answer = Answer(msg);
-                    if (answer != null) Send(answer);
-                }
-            }
-            catch (OperationCanceledException) { }
-            catch (Exception e) { Log("!! " + e.Message); }
-            lock (gate) pipe = null;
-            Log("== program disconnected");
-            server.Dispose();
+            var server = new NamedPipeServerStream("BH2LMSERVER", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            try { await server.WaitForConnectionAsync(stop); }
+            catch (OperationCanceledException) { server.Dispose(); break; }
+            _ = Task.Run(() => Serve(server, stop));
         }
+    }
+
+    async Task Serve(NamedPipeServerStream server, CancellationToken stop)
+    {
+        lock (gate) pipe = server;
+        Log("== program connected");
+        try
+        {
+            while (true)
+            {
+                var len = new byte[4];
+                if (!await ReadAll(server, len, stop)) break;
+                var body = new byte[BitConverter.ToInt32(len)];
+                if (!await ReadAll(server, body, stop)) break;
+                var msg = Encoding.UTF8.GetString(body);
+                lock (Received) Received.Add(msg);
+                Log("<- " + msg);
+                var answer = Answer(msg);
+                if (answer != null) Send(answer, server);
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception e) { Log("!! " + e.Message); }
+        lock (gate) if (pipe == server) pipe = null;
+        Log("== program disconnected");
+        server.Dispose();
     }
 
     static async Task<bool> ReadAll(Stream s, byte[] buf, CancellationToken stop)
@@ -68,15 +74,16 @@ public class BhHost
     }
 
     // Sends one message line to the program; false when no program is connected.
-    public bool Send(string msg)
+    public bool Send(string msg, NamedPipeServerStream to = null)
     {
         lock (gate)
         {
-            if (pipe == null || !pipe.IsConnected) return false;
+            to ??= pipe;
+            if (to == null || !to.IsConnected) return false;
             var body = Encoding.UTF8.GetBytes(msg);
-            pipe.Write(BitConverter.GetBytes(body.Length));
-            pipe.Write(body);
-            pipe.Flush();
+            to.Write(BitConverter.GetBytes(body.Length));
+            to.Write(body);
+            to.Flush();
         }
         Log("-> " + msg);
         return true;

@@ -87,14 +87,15 @@ namespace CloudPackManager.Tests
         [AvaloniaFact]
         public void Boot_fetches_the_master_db_news_and_catalogue_and_tells_the_host()
         {
+            int Sent(string line) => TestApp.Get("/host/log").Split('\n').Count(l => l == line);
+            int masters = Sent("RESPONSE_MASTERDB_DOWNLOADED"), asks = Sent("REQUEST_EXISTCPINBHDB");
             var window = Boot();
-            TestApp.Until(() => TestApp.Get("/host/log").Contains("RESPONSE_MASTERDB_DOWNLOADED"));
+            TestApp.Until(() => Sent("RESPONSE_MASTERDB_DOWNLOADED") > masters && Sent("REQUEST_EXISTCPINBHDB") > asks);
 
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Assistant.GetWorkingPath(), "master_new.db")));
             Assert.True(ViewModels.ManagerViewModel.Instance.NewsPanelVisible);
             Assert.Equal("CloudPacks News", ViewModels.ManagerViewModel.Instance.News_Title);
             Assert.Contains(ViewModels.StoreViewModel.Instance.Items, x => x.PacksItem.SKU == "WHO-0001");
-            Assert.Contains("REQUEST_EXISTCPINBHDB", TestApp.Get("/host/log"));
             window.Close();
         }
 

@@ -80,6 +80,7 @@ namespace CloudPackManager.Pipe
         private readonly string _serverName;
         private volatile bool _stopped;
         private NamedPipeConnection<T, T> _connection;
+        private readonly System.Collections.Generic.Queue<T> _pending = new System.Collections.Generic.Queue<T>();
 
         public event ConnectionEventHandler<T, T> Connected;
         public event ConnectionEventHandler<T, T> Disconnected;
@@ -98,9 +99,20 @@ namespace CloudPackManager.Pipe
             new Thread(Listen) { IsBackground = true, Name = "Pipe " + _pipeName }.Start();
         }
 
+        /// <summary>Sends the message, or keeps it until the server is there.</summary>
         public void PushMessage(T message)
         {
-            _connection?.PushMessage(message);
+            NamedPipeConnection<T, T> connection;
+            lock (_pending)
+            {
+                connection = _connection;
+                if (connection == null)
+                {
+                    _pending.Enqueue(message);
+                    return;
+                }
+            }
+            connection.PushMessage(message);
         }
 
         public void Stop()
@@ -126,7 +138,12 @@ namespace CloudPackManager.Pipe
                     continue;
                 }
                 var connection = new NamedPipeConnection<T, T>(_pipeName, stream);
-                _connection = connection;
+                lock (_pending)
+                {
+                    while (_pending.Count > 0)
+                        connection.PushMessage(_pending.Dequeue());
+                    _connection = connection;
+                }
                 try
                 {
                     Connected?.Invoke(connection);
@@ -138,7 +155,8 @@ namespace CloudPackManager.Pipe
                 {
                     if (!_stopped) Error?.Invoke(e);
                 }
-                if (_connection == connection) _connection = null;
+                lock (_pending)
+                    if (_connection == connection) _connection = null;
                 connection.Close();
                 if (!_stopped) Disconnected?.Invoke(connection);
             }

@@ -21,6 +21,8 @@ namespace CloudPackManager.Services
 
     	private bool _isDownloading;
         private bool _isStop;
+        // The last downloads can finish together; only the first of them reports the end.
+        private bool _isCompleted;
 
         private int _Limit;
         private string _destPath = "";
@@ -55,6 +57,7 @@ namespace CloudPackManager.Services
 		
 		    _activeDownloadCount = 0;
 		    _downloadedFiles = 0;
+            _isCompleted = false;
 
             FileExDownloader downloader = null;
             foreach (string srcStr in sourcePaths)
@@ -81,6 +84,8 @@ namespace CloudPackManager.Services
 		    {
 			    if(_instances.Count == 0)	
 			    {
+                    if (_isCompleted) return;
+                    _isCompleted = true;
                     DownloadCompleted?.Invoke(false);
                     _isDownloading = false;
 				    return;
@@ -188,8 +193,9 @@ namespace CloudPackManager.Services
                 {
                     lock (_lock)
                     {
-                        if (_activeDownloadCount == 0)
+                        if (_activeDownloadCount == 0 && !_isCompleted)
                         {
+                            _isCompleted = true;
                             removeAllFromInternalPool();
                             DownloadCompleted?.Invoke(true);
                             _isDownloading = false;

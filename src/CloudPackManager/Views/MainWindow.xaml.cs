@@ -349,10 +349,10 @@ namespace CloudPackManager.Views
         }
 
         /// <summary>
-        /// Starts two independent background workers. One fetches the master DB and reports
-        /// RESPONSE_MASTERDB_DOWNLOADED to the host. The other runs the main boot chain: news,
-        /// settings DB, server init and pipe, then artwork, view-model init, sign-in and the final
-        /// UI checks. INIT_COMPLETED is sent only at the end of that chain.
+        /// Starts the main boot chain on a background worker: news, settings DB, server init and
+        /// pipe, then artwork, view-model init, sign-in and the final UI checks. INIT_COMPLETED is
+        /// sent only at the end of that chain. Once the pipe exists, a second worker fetches the
+        /// master DB and reports RESPONSE_MASTERDB_DOWNLOADED to the host.
         /// </summary>
         private void Init()
         {
@@ -367,7 +367,6 @@ namespace CloudPackManager.Views
                 Assistant.LogToFile("Boot-xxx: completed downloading master db");
                 PipeManager.Instance.SendMsgToBH(BH_LM_COMMAND.RESPONSE_MASTERDB_DOWNLOADED.ToString());
             };
-            bw_AdminDownload.RunWorkerAsync();
 
             BackgroundWorker bw = new BackgroundWorker();
             // The settings DB must exist before the pipe is created, because sign-in data read
@@ -383,6 +382,8 @@ namespace CloudPackManager.Views
                 // The pipe is created on this worker thread; its callbacks then marshal to the UI
                 // thread themselves.
                 CreateClientPipe();   
+                // The master DB is fetched once the pipe exists, so that the host hears when it is done.
+                bw_AdminDownload.RunWorkerAsync();
             };
             bw.RunWorkerCompleted += (ss, ee) =>
             {
