@@ -70,7 +70,8 @@ namespace CloudPackManager.Pipe
     }
 
     /// <summary>
-    /// Start connects in the background, waiting until the server is there; it raises Connected,
+    /// Start connects in the background, waiting until the server is there (messages pushed meanwhile
+    /// are sent once it is); it raises Connected,
     /// ServerMessage for each message and Disconnected when the link drops, then waits for the
     /// server again until Stop is called.
     /// </summary>
@@ -81,6 +82,7 @@ namespace CloudPackManager.Pipe
         private volatile bool _stopped;
         private NamedPipeConnection<T, T> _connection;
         private readonly System.Collections.Generic.Queue<T> _pending = new System.Collections.Generic.Queue<T>();
+        private bool _wasConnected;
 
         public event ConnectionEventHandler<T, T> Connected;
         public event ConnectionEventHandler<T, T> Disconnected;
@@ -108,7 +110,9 @@ namespace CloudPackManager.Pipe
                 connection = _connection;
                 if (connection == null)
                 {
-                    _pending.Enqueue(message);
+                    // Only the first wait for the server keeps messages; while the link is down they are lost.
+                    if (!_wasConnected)
+                        _pending.Enqueue(message);
                     return;
                 }
             }
@@ -143,6 +147,7 @@ namespace CloudPackManager.Pipe
                     while (_pending.Count > 0)
                         connection.PushMessage(_pending.Dequeue());
                     _connection = connection;
+                    _wasConnected = true;
                 }
                 try
                 {
