@@ -14,9 +14,7 @@ namespace CloudPackManager.Tests
         [AvaloniaFact]
         public void Host_link_connects_answers_pings_and_commands()
         {
-            TestApp.Desktop.MainWindow = null;
-            Application.Current.OnFrameworkInitializationCompleted();
-            var window = (MainWindow)TestApp.Desktop.MainWindow;
+            var window = (MainWindow)TestApp.Start().MainWindow;
             window.Show();
             try
             {
@@ -27,7 +25,7 @@ namespace CloudPackManager.Tests
                 TestApp.Until(() => MainWindowViewModel.Instance.BHConnectedString == "Connected");
 
                 TestApp.HostSend("REQUEST_SIGNIN");
-                TestApp.Until(() => TestApp.Get("/host/log").Split('\n').Any(l => l.Trim() == "RESPONSE_NOSIGNIN"));
+                TestApp.Until(() => TestApp.HostLog().Any(l => l.Trim() == "RESPONSE_NOSIGNIN"));
             }
             finally
             {
@@ -42,10 +40,7 @@ namespace CloudPackManager.Tests
     {
         static MainWindow OpenConnected()
         {
-            Assistant.IsFromBH = false;
-            TestApp.Desktop.MainWindow = null;
-            Application.Current.OnFrameworkInitializationCompleted();
-            var window = (MainWindow)TestApp.Desktop.MainWindow;
+            var window = (MainWindow)TestApp.Start().MainWindow;
             window.Show();
             TestApp.Until(() => MainWindowViewModel.Instance.BHConnectedString == "Connected!" && !MainWindowViewModel.Instance.IsWaitVisible);
             return window;
@@ -69,9 +64,9 @@ namespace CloudPackManager.Tests
             Assert.False(window.IsVisible);
 
             OptionViewModel.Instance.IsStartAutomatically = false;
-            int closedBefore = TestApp.Get("/host/log").Split('\n').Count(l => l == "CLOSED");
+            int closedBefore = TestApp.Sent("CLOSED");
             Assert.True(Closed(window));
-            Assert.True(TestApp.Get("/host/log").Split('\n').Count(l => l == "CLOSED") > closedBefore);
+            Assert.True(TestApp.Sent("CLOSED") > closedBefore);
         }
 
         [AvaloniaFact]

@@ -23,10 +23,7 @@ namespace CloudPackManager.Tests
         /// <summary>Starts the program, waits for its boot (host link up, artwork loaded) and signs in as ada.</summary>
         public ManagerTests()
         {
-            Assistant.IsFromBH = false;
-            TestApp.Desktop.MainWindow = null;
-            Application.Current.OnFrameworkInitializationCompleted();
-            window = (MainWindow)TestApp.Desktop.MainWindow;
+            window = (MainWindow)TestApp.Start().MainWindow;
             int inits = 0;
             Vm.Items.CollectionChanged += (s, e) => { if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset) inits++; };
             window.Show();
@@ -49,7 +46,7 @@ namespace CloudPackManager.Tests
             window.Close();
         }
 
-        static int HostAsked() => TestApp.Get("/host/log").Split('\n').Count(l => l == "REQUEST_EXISTCPINBHDB");
+        static int HostAsked() => TestApp.Sent("REQUEST_EXISTCPINBHDB");
 
         /// <summary>Puts a pack in a known state, here and on the store, and selects it.</summary>
         static CPItemViewModel Select(string sku, int count, string path = "", int total = 0)
@@ -159,13 +156,13 @@ namespace CloudPackManager.Tests
             var online = Select("DRM-0001B", 0);
             Click("btnAddToDB");
             TestApp.Until(() => !online.IsEnabled);
-            Assert.Contains(TestApp.Get("/host/log").Split('\n'), l => l.StartsWith("REQUEST_ADDTODB:::") && l.Contains(":::DRM-0001B:::"));
+            Assert.Contains(TestApp.HostLog(), l => l.StartsWith("REQUEST_ADDTODB:::") && l.Contains(":::DRM-0001B:::"));
 
             string path = LocalCopy(Path.Combine(lib, "FoleyBasics"), 3);
             var local = Select("FRE-001", 2, path, 3);
             Click("btnAddToDB");
             TestApp.Until(() => !local.IsEnabled);
-            Assert.Contains(TestApp.Get("/host/log").Split('\n'), l => l.StartsWith("REQUEST_ADDTODBFROMDOWNLOADED:::") && l.Contains(":::" + path + ":::") && l.Contains(":::FRE-001:::"));
+            Assert.Contains(TestApp.HostLog(), l => l.StartsWith("REQUEST_ADDTODBFROMDOWNLOADED:::") && l.Contains(":::" + path + ":::") && l.Contains(":::FRE-001:::"));
 
             window.OnDisconnected(null);
             TestApp.Until(() => online.IsEnabled && local.IsEnabled);
@@ -227,15 +224,14 @@ namespace CloudPackManager.Tests
             Select("FRE-001", 3);
         }
 
-        static string[] Log() => TestApp.Get("/host/log").Split('\n');
 
         /// <summary>Sends a host command and waits for the answer that starts with the given text.</summary>
         static string Ask(string line, string answer)
         {
-            int before = Log().Length;
+            int before = TestApp.HostLog().Length;
             TestApp.HostSend(line);
             string found = null;
-            TestApp.Until(() => (found = Log().Skip(before - 1).FirstOrDefault(l => l.StartsWith(answer))) != null);
+            TestApp.Until(() => (found = TestApp.HostLog().Skip(before - 1).FirstOrDefault(l => l.StartsWith(answer))) != null);
             return found;
         }
 
@@ -258,15 +254,15 @@ namespace CloudPackManager.Tests
             Select("WHO-0001", 3);
             string path = Path.Combine(lib, "WhooshMotion");
             Assert.Equal("RESPONSE_LOCALIZE:::WHO-0001:::" + path, Ask("REQUEST_LOCALIZE:::WHO-0001", "RESPONSE_LOCALIZE:::"));
-            Assert.Contains("RESPONSE_LOCALIZE_PROGRESS:::WHO-0001:::100", Log());
+            Assert.Contains("RESPONSE_LOCALIZE_PROGRESS:::WHO-0001:::100", TestApp.HostLog());
             Assert.Equal(6, Directory.GetFiles(path, "*.wav", SearchOption.AllDirectories).Length);
             Assert.Equal(2, DatabaseManager.Instance.Items.Single(x => x.SKU == "WHO-0001").download_count);
 
             // Another folder is refused: nothing is deleted and the next answer is the next command's.
-            int mark = Log().Length;
+            int mark = TestApp.HostLog().Length;
             TestApp.HostSend("REQUEST_RELEASE:::WHO-0001:::" + lib);
             Ask("REQUEST_ISDOWNLOADING:::WHO-0001", "RESPONSE_ISDOWNLOADING_NO");
-            Assert.DoesNotContain(Log().Skip(mark), l => l.StartsWith("RESPONSE_RELEASE"));
+            Assert.DoesNotContain(TestApp.HostLog().Skip(mark), l => l.StartsWith("RESPONSE_RELEASE"));
             Assert.Equal(6, Directory.GetFiles(path, "*.wav", SearchOption.AllDirectories).Length);
 
             Assert.StartsWith("RESPONSE_RELEASE:::WHO-0001:::", Ask("REQUEST_RELEASE:::WHO-0001:::" + path, "RESPONSE_RELEASE"));

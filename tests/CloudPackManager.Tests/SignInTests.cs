@@ -19,15 +19,13 @@ namespace CloudPackManager.Tests
     {
         const string Ada = "RESPONSE_SIGNEDIN:::ada@buyer.example:::ada-pass-1:::101:::ada:::ada@buyer.example:::Ada:::Lovelace:::Analytical Audio:::";
 
-        static int Sent(string prefix) => TestApp.Get("/host/log").Split('\n').Count(l => l.Trim().StartsWith(prefix));
+        static int Sent(string prefix) => TestApp.HostLog().Count(l => l.Trim().StartsWith(prefix));
 
         /// <summary>Starts the program's main window and waits until it has finished its start and joined the host.</summary>
         static MainWindow Open()
         {
             int inits = Sent("INIT_COMPLETED");
-            TestApp.Desktop.MainWindow = null;
-            Application.Current.OnFrameworkInitializationCompleted();
-            var window = (MainWindow)TestApp.Desktop.MainWindow;
+            var window = (MainWindow)TestApp.Start().MainWindow;
             window.Show();
             TestApp.Until(() => Sent("INIT_COMPLETED") > inits && MainWindowViewModel.Instance.BHConnectedString.StartsWith("Connected"));
             return window;

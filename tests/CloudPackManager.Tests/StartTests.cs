@@ -11,20 +11,10 @@ namespace CloudPackManager.Tests
 {
     public class StartTests
     {
-        static IClassicDesktopStyleApplicationLifetime StartApp(params string[] args)
-        {
-            Assistant.IsFromBH = false;
-            Program.ReadArguments(args);
-            // The headless session already ran App's start once while setting up; start again from scratch.
-            TestApp.Desktop.MainWindow = null;
-            Application.Current.OnFrameworkInitializationCompleted();
-            return TestApp.Desktop;
-        }
-
         [AvaloniaFact]
         public void Start_opens_MainWindow_with_its_pages()
         {
-            var desktop = StartApp();
+            var desktop = TestApp.Start();
 
             var window = Assert.IsType<MainWindow>(desktop.MainWindow);
             var headers = window.FindControl<TabControl>("SideBar").Items.Cast<TabItem>()
@@ -40,7 +30,7 @@ namespace CloudPackManager.Tests
             {
                 var opened = new System.Collections.Generic.List<Window>();
                 Window.WindowOpenedEvent.AddClassHandler<Window>((w, e) => opened.Add(w));
-                var desktop = StartApp();
+                var desktop = TestApp.Start();
 
                 Assert.Null(desktop.MainWindow);
                 var box = Assert.Single(opened.OfType<MsBoxStandardWindow>());
@@ -56,7 +46,7 @@ namespace CloudPackManager.Tests
         [AvaloniaFact]
         public void Start_for_the_host_opens_WindowMain()
         {
-            var desktop = StartApp("--from-bh");
+            var desktop = TestApp.Start("--from-bh");
 
             Assert.IsType<WindowMain>(desktop.MainWindow);
             Assistant.IsFromBH = false;
@@ -77,20 +67,19 @@ namespace CloudPackManager.Tests
     
         static MainWindow Boot()
         {
-            var window = (MainWindow)StartApp().MainWindow;
-            int inits = TestApp.Get("/host/log").Split('\n').Count(l => l == "INIT_COMPLETED");
+            var window = (MainWindow)TestApp.Start().MainWindow;
+            int inits = TestApp.Sent("INIT_COMPLETED");
             window.Show();
-            TestApp.Until(() => TestApp.Get("/host/log").Split('\n').Count(l => l == "INIT_COMPLETED") > inits || window.OwnedWindows.Any());
+            TestApp.Until(() => TestApp.Sent("INIT_COMPLETED") > inits || window.OwnedWindows.Any());
             return window;
         }
 
         [AvaloniaFact]
         public void Boot_fetches_the_master_db_news_and_catalogue_and_tells_the_host()
         {
-            int Sent(string line) => TestApp.Get("/host/log").Split('\n').Count(l => l == line);
-            int masters = Sent("RESPONSE_MASTERDB_DOWNLOADED"), asks = Sent("REQUEST_EXISTCPINBHDB");
+            int masters = TestApp.Sent("RESPONSE_MASTERDB_DOWNLOADED"), asks = TestApp.Sent("REQUEST_EXISTCPINBHDB");
             var window = Boot();
-            TestApp.Until(() => Sent("RESPONSE_MASTERDB_DOWNLOADED") > masters && Sent("REQUEST_EXISTCPINBHDB") > asks);
+            TestApp.Until(() => TestApp.Sent("RESPONSE_MASTERDB_DOWNLOADED") > masters && TestApp.Sent("REQUEST_EXISTCPINBHDB") > asks);
 
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(Assistant.GetWorkingPath(), "master_new.db")));
             Assert.True(ViewModels.ManagerViewModel.Instance.NewsPanelVisible);

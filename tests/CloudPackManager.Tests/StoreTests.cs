@@ -22,28 +22,14 @@ namespace CloudPackManager.Tests
     /// <summary>The Store page, the Cart and buying, on the program's MainWindow against the stand-ins.</summary>
     public class StoreTests
     {
-        static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 400 && !done(); i++)
-            {
-                Dispatcher.UIThread.RunJobs();
-                Thread.Sleep(50);
-            }
-            Assert.True(done());
-        }
-
         /// <summary>Starts the program and waits for the Store's second Init (the one after the images).</summary>
         static MainWindow Start(string email = null, string password = null)
         {
-            Assistant.IsFromBH = false;
-            Program.ReadArguments(new string[0]);
-            TestApp.Desktop.MainWindow = null;
-            Application.Current.OnFrameworkInitializationCompleted();
-            var w = (MainWindow)TestApp.Desktop.MainWindow;
+            var w = (MainWindow)TestApp.Start().MainWindow;
             int inits = 0;
             StoreViewModel.Instance.Items.CollectionChanged += (s, e) => { if (e.Action == NotifyCollectionChangedAction.Reset) inits++; };
             w.Show();
-            Until(() => inits >= 2 && StoreViewModel.Instance.Items.Count > 0 && !MainWindowViewModel.Instance.IsWaitVisible);
+            TestApp.Until(() => inits >= 2 && StoreViewModel.Instance.Items.Count > 0 && !MainWindowViewModel.Instance.IsWaitVisible);
             if (WPServer.Instance.IsSignIn)
                 w.SignOut();
             if (email != null)
@@ -109,9 +95,9 @@ namespace CloudPackManager.Tests
                 // The host's REQUEST_GOTO_STORE selects a pack, and for an edition's SKU that edition.
                 Select(w, "FRE-000");
                 w.OnServerMessage(null, "REQUEST_GOTO_STORE:::DRM-0001A");
-                Until(() => store.SelectedItem?.PacksItem.SKU == "DRM-0001A");
+                TestApp.Until(() => store.SelectedItem?.PacksItem.SKU == "DRM-0001A");
                 w.OnServerMessage(null, "REQUEST_GOTO_STORE:::DRM-0001B");
-                Until(() => store.SelectedVersion == 1);
+                TestApp.Until(() => store.SelectedVersion == 1);
                 Assert.Equal("DRM-0001A", store.SelectedItem.PacksItem.SKU);
             }
             finally { Close(w); }
@@ -144,7 +130,7 @@ namespace CloudPackManager.Tests
                 Click(w.FindControl<StoreView>("viewStoreView").FindControl<Button>("btnGoToCart"));
                 Assert.True(w.FindControl<TabItem>("CartTabItem").IsSelected);
                 var cart = w.FindControl<CartView>("viewCartView");
-                Until(() => cart.GetVisualDescendants().OfType<Button>().Count() == 2);
+                TestApp.Until(() => cart.GetVisualDescendants().OfType<Button>().Count() == 2);
                 var buy = cart.GetVisualDescendants().OfType<Button>().First(b => (string)b.Tag == "CinematicImpacts");
 
                 // Signed out, the row's Buy asks to sign in first; signed in, it opens the payment window.

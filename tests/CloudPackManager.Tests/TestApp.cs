@@ -103,6 +103,25 @@ namespace CloudPackManager.Tests
             }
         }
 
+        /// <summary>
+        /// Starts the program's App again with these arguments, as Program.Main does; the headless
+        /// session already ran App's start once while setting up, so it starts from scratch.
+        /// </summary>
+        public static IClassicDesktopStyleApplicationLifetime Start(params string[] args)
+        {
+            Assistant.IsFromBH = false;
+            Program.ReadArguments(args);
+            Desktop.MainWindow = null;
+            Application.Current.OnFrameworkInitializationCompleted();
+            return Desktop;
+        }
+
+        /// <summary>The lines the host stand-in received from the program.</summary>
+        public static string[] HostLog() => Get("/host/log").Split('\n');
+
+        /// <summary>How often the host stand-in received exactly this line.</summary>
+        public static int Sent(string line) => HostLog().Count(l => l == line);
+
         /// <summary>Sends a line to the program as the host stand-in does.</summary>
         public static void HostSend(string line)
         {
