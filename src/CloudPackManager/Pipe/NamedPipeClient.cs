@@ -142,15 +142,15 @@ namespace CloudPackManager.Pipe
                     continue;
                 }
                 var connection = new NamedPipeConnection<T, T>(_pipeName, stream);
-                lock (_pending)
-                {
-                    while (_pending.Count > 0)
-                        connection.PushMessage(_pending.Dequeue());
-                    _connection = connection;
-                    _wasConnected = true;
-                }
                 try
                 {
+                    lock (_pending)
+                    {
+                        while (_pending.Count > 0)
+                            connection.PushMessage(_pending.Dequeue());
+                        _connection = connection;
+                        _wasConnected = true;
+                    }
                     Connected?.Invoke(connection);
                     T message;
                     while ((message = connection.ReadMessage()) != null)
