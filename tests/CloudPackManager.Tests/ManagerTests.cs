@@ -187,6 +187,26 @@ namespace CloudPackManager.Tests
         }
 
         [AvaloniaFact]
+        public void Ok_to_close_after_the_localize_finished_keeps_the_copy()
+        {
+            OptionViewModel.Instance.IsStartAutomatically = false;
+            Select("WHO-0001", 3);
+            Click("btnLocalize");
+            bool closed = false;
+            window.Closed += (s, e) => closed = true;
+            window.Close();
+            TestApp.Until(() => window.OwnedWindows.OfType<MsBoxStandardWindow>().Any());
+            TestApp.Until(() => !Vm.IsDownloading);
+            var box = window.OwnedWindows.OfType<MsBoxStandardWindow>().Single();
+            box.ButtonResult = ButtonResult.Ok;
+            box.Close();
+            TestApp.Until(() => closed);
+
+            Assert.Equal(6, Directory.GetFiles(Path.Combine(lib, "WhooshMotion"), "*.wav", SearchOption.AllDirectories).Length);
+            WPServer.Instance.UpdateDownloadPath("101", "WHO-0001", "", "3", "");
+        }
+
+        [AvaloniaFact]
         public void Cancel_removes_the_partial_folder_and_uses_no_download()
         {
             var item = Select("FRE-000", 3);

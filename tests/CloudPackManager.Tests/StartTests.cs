@@ -98,7 +98,9 @@ namespace CloudPackManager.Tests
                 var window = Boot();
                 bool closed = false;
                 window.Closed += (s, e) => closed = true;
-                TestApp.Until(() => window.OwnedWindows.OfType<MsBoxStandardWindow>().Any());
+                TestApp.Until(() => window.OwnedWindows.OfType<MsBoxStandardWindow>().Any() && ViewModels.MainWindowViewModel.Instance.BHConnectedString == "Connected!");
+                // With "Keep Running in Background" and the host connected, an ordinary close only hides.
+                ViewModels.OptionViewModel.Instance.IsStartAutomatically = true;
                 var box = window.OwnedWindows.OfType<MsBoxStandardWindow>().Single();
                 Assert.Equal(" This build is retired", ((ViewModels.MsBoxStandardViewModel)box.DataContext).ContentHeader);
                 Assert.False(ViewModels.ManagerViewModel.Instance.NewsPanelVisible);
@@ -107,6 +109,7 @@ namespace CloudPackManager.Tests
             }
             finally
             {
+                ViewModels.OptionViewModel.Instance.IsStartAutomatically = false;
                 System.IO.File.WriteAllText(news, text);
             }
         }

@@ -247,8 +247,12 @@ namespace CloudPackManager.Views
                     Thread.Sleep(1500);
                 }
 
-                ManagerView.Instance.CancelDownload();
-                ManagerView.Instance.DoworkAfterCancelDownloading();
+                // A localize that finished while the box was open stays on disk: only a running one is removed.
+                if (ManagerViewModel.Instance.IsDownloading)
+                {
+                    ManagerView.Instance.CancelDownload();
+                    ManagerView.Instance.DoworkAfterCancelDownloading();
+                }
 
                 // Clears both flags so a later close attempt does not prompt again.
                 ManagerViewModel.Instance.IsDownloading = false;
@@ -480,7 +484,11 @@ namespace CloudPackManager.Views
                                     }).ShowDialog(Instance);
                                   // After a "kill:" notice is acknowledged, the app closes.
                                   if (_News.Title.Text.ToLower().StartsWith("kill:"))
+                                  {
+                                      // Marked like REQUEST_KILL, so that keep-running does not only hide it.
+                                      isClosable = true;
                                       Close();
+                                  }
                               }
                               else
                               {
@@ -686,7 +694,7 @@ namespace CloudPackManager.Views
         }
 
         /// <summary>
-        /// Set to true only by REQUEST_KILL and reset to false on every new connection.
+        /// Set to true by REQUEST_KILL and an acknowledged "kill:" notice, and reset to false on every new connection.
         /// </summary>
         bool isClosable = false; //To prevent to close when it is signed in from BH.
 
