@@ -150,6 +150,30 @@ namespace CloudPackManager.Tests
         }
 
         [AvaloniaFact]
+        public void A_cart_line_keeps_its_edition_when_the_pack_is_viewed_again()
+        {
+            var w = Start("ben@buyer.example", "ben-pass-2");
+            try
+            {
+                Select(w, "DRM-0001A");
+                Click(Button(w, "Version B"));
+                Click(Button(w, "Add to Cart"));
+                Select(w, "IMP-201");
+                Select(w, "DRM-0001A");
+                Assert.Equal("Drum Kit One (B edition)", StoreViewModel.Instance.SelectedTitle);
+
+                Click(w.FindControl<StoreView>("viewStoreView").FindControl<Button>("btnGoToCart"));
+                var cart = w.FindControl<CartView>("viewCartView");
+                TestApp.Until(() => cart.GetVisualDescendants().OfType<Button>().Any());
+                Click(cart.GetVisualDescendants().OfType<Button>().Single());
+                var pay = Assert.Single(w.OwnedWindows.OfType<PayWithCardWindow>());
+                Assert.Equal("DRM-0001B", ((PayWithCardViewModel)pay.DataContext).Pack.SKU);
+                pay.Close();
+            }
+            finally { Close(w); }
+        }
+
+        [AvaloniaFact]
         public void Buy_from_the_store_needs_the_EULA_and_ends_in_the_declined_message()
         {
             var w = Start("ben@buyer.example", "ben-pass-2");

@@ -16,8 +16,8 @@ namespace CloudPackManager.ViewModels
         public ObservableCollection<CPItemViewModel> Items { get; } = new ObservableCollection<CPItemViewModel>();
 
         CPItemViewModel _SelectedItem;
-        /// <summary>Selecting a pack shows its edition A.</summary>
-        public CPItemViewModel SelectedItem { get => _SelectedItem; set { this.RaiseAndSetIfChanged(ref _SelectedItem, value); SelectedVersion = 0; } }
+        /// <summary>Selecting a pack shows the edition it holds: A, or B where B was chosen (a cart line keeps it).</summary>
+        public CPItemViewModel SelectedItem { get => _SelectedItem; set { this.RaiseAndSetIfChanged(ref _SelectedItem, value); SelectedVersion = value?.IsVersionB == true ? 1 : 0; } }
         int _SelectedVersion;
         /// <summary>0 shows the pack itself (edition A), 1 its first child (edition B).</summary>
         public int SelectedVersion { get => _SelectedVersion; set { this.RaiseAndSetIfChanged(ref _SelectedVersion, value); ShowSelected(); } }
