@@ -7,9 +7,8 @@ namespace CloudPackManager
     public class Program
     {
         /// <summary>
-        /// Arguments: --from-bh (launched by the host), --auto-launch (started automatically, the
-        /// window stays hidden until the host asks for it), --store [SKU] (open the Store page,
-        /// selecting the pack with that SKU).
+        /// Arguments: --from-bh (launched by the host: App opens WindowMain), --auto-launch (started
+        /// automatically), --store [SKU] (open the Store page, selecting the pack with that SKU).
         /// </summary>
         [STAThread]
         public static void Main(string[] args)

@@ -103,6 +103,24 @@ namespace CloudPackManager.Tests
         }
 
         [AvaloniaFact]
+        public void A_local_path_with_a_space_reaches_xdg_open_as_one_argument()
+        {
+            // An xdg-open first on PATH that writes down the arguments it was given.
+            string bin = Directory.CreateDirectory(Path.Combine(TestApp.Work, "bin")).FullName, args = Path.Combine(bin, "args");
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{args}.tmp' && mv '{args}.tmp' '{args}'\n");
+            File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            string path = Environment.GetEnvironmentVariable("PATH"), folder = Directory.CreateDirectory(Path.Combine(TestApp.Work, "My Packs")).FullName;
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                Assistant.OpenUrl(folder);
+                TestApp.Until(() => File.Exists(args));
+                Assert.Equal(folder + "\n", File.ReadAllText(args));
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
+
+        [AvaloniaFact]
         public void A_new_local_path_takes_the_wf_files_of_downloaded_packs_along()
         {
             new MainWindow();

@@ -169,6 +169,8 @@ namespace CloudPackManager.Views
             }
 
             Instance = this;
+            // The tray menu's commands act on this window, so its icon shows only once the window exists.
+            TrayIcon.GetIcons(Application.Current)[0].IsVisible = true;
             // With auto-launch, the opened logic runs directly from the constructor. The
             // isFirstOpened guard keeps Init from running a second time when the real Opened event
             // fires later.
