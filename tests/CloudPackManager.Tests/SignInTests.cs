@@ -85,6 +85,8 @@ namespace CloudPackManager.Tests
                 // free packs stored and the purchases synced
                 Assert.Equal(new[] { "DRM-0001A", "DRM-0001B", "FRE-000", "FRE-001", "WHO-0001" },
                     DatabaseManager.Instance.GetAllItems().Select(x => x.SKU).OrderBy(x => x));
+                // a pack that isn't stored has no row to update
+                Assert.Equal(0, DatabaseManager.Instance.UpdateCPItemInDB(new Models.CloudPacksItem { SKU = "IMP-201" }));
                 // without keep-me the Settings row keeps the user but not the password
                 var setting = DatabaseManager.Instance.GetSettingData();
                 Assert.Equal(("101", "ada@buyer.example", false, ""), (setting.User_Id, setting.Last_User, setting.Signed_In, setting.Password));

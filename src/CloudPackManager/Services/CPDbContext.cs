@@ -18,7 +18,7 @@ namespace CloudPackManager.Services
             var builder = new SqliteConnectionStringBuilder() { DataSource = ConnectionString };
             var connection = new SqliteConnection(builder.ToString());
             connection.EnableExtensions(true);
-            optionBuilder.UseSqlite(connection);
+            optionBuilder.UseSqlite(connection, true);
         }
     }
 }

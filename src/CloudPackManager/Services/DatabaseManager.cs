@@ -218,6 +218,8 @@ namespace CloudPackManager.Services
         {
             string sku = Encryption.Encrypt(newitem.SKU, WPServer.Instance.Token.id);
             var query = LMDbContext.CPItems.Where(x => x.SKU == sku).FirstOrDefault();
+            if (query == null)
+                return 0;
 
             query.add2newdb = newitem.add2newdb;
             query.downloadpath = newitem.downloadpath;
@@ -281,7 +283,7 @@ namespace CloudPackManager.Services
                 if (passwd == null || passwd == string.Empty)
                     return false;
 
-                var CPDbContext = new CPDbContext(fullPath);
+                using var CPDbContext = new CPDbContext(fullPath);
                 if (CPDbContext != null)
                 {
                     CPDbContext.Database.EnsureCreated();
@@ -300,8 +302,9 @@ namespace CloudPackManager.Services
                     return true;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Assistant.LogToFile(ex.Message);
             }
             return false;
         }
@@ -309,7 +312,7 @@ namespace CloudPackManager.Services
         {
             try
             {
-                var CPDbContext = new CPDbContext(fullPath);
+                using var CPDbContext = new CPDbContext(fullPath);
                 if (CPDbContext != null)
                 {
                     var items = CPDbContext.sound.ToList();
@@ -326,8 +329,9 @@ namespace CloudPackManager.Services
                     return true;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Assistant.LogToFile(ex.Message);
             }
             return false;
         }

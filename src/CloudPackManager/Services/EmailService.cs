@@ -46,10 +46,12 @@ namespace CloudPackManager.Services
 
         public bool SendMail(string to_, string from_, string library, string subject_, string body_, SendCompletedEventHandler handler)
         {
+            SmtpClient smtp = null;
+            MailMessage msg = null;
             try
             {
                 // Create and configure the smtp client
-                var smtp = new SmtpClient();
+                smtp = new SmtpClient();
                 smtp.Host = Host;
                 smtp.Port = Port;
                 smtp.Timeout = Timeout;
@@ -66,7 +68,9 @@ namespace CloudPackManager.Services
                 MailAddress receiver = new MailAddress(to_, "Product Support");
 
                 // Create and configure the mail message
-                var msg = new MailMessage(sender, receiver);
+                msg = new MailMessage(sender, receiver);
+                // Both are released once the send has ended.
+                smtp.SendCompleted += (s, e) => { msg.Dispose(); smtp.Dispose(); };
 
                 foreach(string email in EmailViewModel.Instance.To_Emails)
                 {
@@ -84,16 +88,20 @@ namespace CloudPackManager.Services
             catch (Exception ex)
             {
                 LastError = ex.Message;
+                msg?.Dispose();
+                smtp?.Dispose();
             }
             return false;
         }
 
         public bool SendMailAsync(string to_, string from_, string subject_, string body_)
         {
+            SmtpClient smtp = null;
+            MailMessage msg = null;
             try
             {
                 // Create and configure the smtp client
-                var smtp = new SmtpClient();
+                smtp = new SmtpClient();
                 smtp.Host = Host;
                 smtp.Port = Port;
                 smtp.Timeout = Timeout;
@@ -110,7 +118,9 @@ namespace CloudPackManager.Services
                 MailAddress receiver = new MailAddress(to_);
 
                 // Create and configure the mail message
-                var msg = new MailMessage(sender, receiver);
+                msg = new MailMessage(sender, receiver);
+                // Both are released once the send has ended.
+                smtp.SendCompleted += (s, e) => { msg.Dispose(); smtp.Dispose(); };
 
                 foreach (string email in EmailViewModel.Instance.To_Emails)
                 {
@@ -124,9 +134,11 @@ namespace CloudPackManager.Services
                 smtp.SendAsync(msg, "OK");
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
-
+                LastError = ex.Message;
+                msg?.Dispose();
+                smtp?.Dispose();
             }
             return false;
         }

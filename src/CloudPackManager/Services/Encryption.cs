@@ -100,12 +100,12 @@ namespace CloudPackManager.Services
 
             byte[] IV = getHashBuffer(password.Trim());
             List<byte> sha_bytes = getSHA256(string.Join("", password.Reverse())).ToList();
-            byte[] cipherText = Convert.FromBase64String(content);
 
             // The result of our decryption
             string plaintext = "";
             try
             {
+                byte[] cipherText = Convert.FromBase64String(content);
                 using (Aes aes = Aes.Create())
                 {
                     aes.Key = sha_bytes.ToArray();

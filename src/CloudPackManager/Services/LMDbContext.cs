@@ -29,7 +29,7 @@ namespace CloudPackManager.Services
             builder.DataSource = ConnectionString;
             var connection = new SqliteConnection(builder.ToString());
 
-            optionBuilder.UseSqlite(connection);
+            optionBuilder.UseSqlite(connection, true);
         }
         /// <summary>
         /// Maps each entity to a fixed table name under the default schema "core", keyed on Id for

@@ -27,7 +27,7 @@ namespace CloudPackManager.Services
             builder.DataSource = ConnectionString;
             var connection = new SqliteConnection(builder.ToString());
 
-            optionBuilder.UseSqlite(connection);
+            optionBuilder.UseSqlite(connection, true);
         }
     }
 }
