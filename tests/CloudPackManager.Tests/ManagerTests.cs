@@ -273,9 +273,23 @@ namespace CloudPackManager.Tests
         {
             Select("WHO-0001", 3);
             string path = Path.Combine(lib, "WhooshMotion");
+
+            // A sound the server doesn't give ends the localize like a cancel: nothing counted, no folder left.
+            string served = Path.Combine(TestApp.Work, "standins", "packs", "WHO-0001", "Sounds", "Slow", "Slow_03.wav");
+            File.Move(served, served + ".away");
+            try { Ask("REQUEST_LOCALIZE:::WHO-0001", "RESPONSE_LOCALIZE_STOP:::WHO-0001"); }
+            finally { File.Move(served + ".away", served); }
+            TestApp.Until(() => !Directory.Exists(path));
+            Assert.Equal(3, DatabaseManager.Instance.Items.Single(x => x.SKU == "WHO-0001").download_count);
+
+            // A longer file left where a sound goes is replaced whole.
+            string left = Path.Combine(path, "Sounds_Fast", "Fast_01.wav");
+            Directory.CreateDirectory(Path.GetDirectoryName(left));
+            File.WriteAllBytes(left, new byte[100000]);
             Assert.Equal("RESPONSE_LOCALIZE:::WHO-0001:::" + path, Ask("REQUEST_LOCALIZE:::WHO-0001", "RESPONSE_LOCALIZE:::"));
             Assert.Contains("RESPONSE_LOCALIZE_PROGRESS:::WHO-0001:::100", TestApp.HostLog());
             Assert.Equal(6, Directory.GetFiles(path, "*.wav", SearchOption.AllDirectories).Length);
+            Assert.Equal(new FileInfo(Path.Combine(path, "Sounds_Fast", "Fast_02.wav")).Length, new FileInfo(left).Length);
             Assert.Equal(2, DatabaseManager.Instance.Items.Single(x => x.SKU == "WHO-0001").download_count);
 
             // Another folder is refused: nothing is deleted and the next answer is the next command's.

@@ -88,7 +88,7 @@ namespace CloudPackManager.Services
         public ObservableCollection<CloudPacksItem> Retail_Items => new ObservableCollection<CloudPacksItem>((Items.Where(x => x.price != "0")).ToArray());
         /// <summary>
         /// Empties the existing collection in place, so views bound to it see it clear; SaleItems
-        /// is left as it is.
+        /// is left as it is until the next catalogue is read.
         /// </summary>
         public void RemoveAll()
         {
@@ -478,10 +478,10 @@ namespace CloudPackManager.Services
             
             try
             {
-                var wb = new WebClient();
+                using var wb = new WebClient();
                 CancellationToken ct = MainWindowViewModel.Instance.FileDownloadCancel.Token;
-                // Cancelling the shared token calls CancelAsync on this client.
-                ct.Register(wb.CancelAsync);
+                // Cancelling the shared token calls CancelAsync on this client, until this download ends.
+                using var registration = ct.Register(wb.CancelAsync);
                 var task = wb.DownloadFileTaskAsync(new Uri(path), fullPath);
                 if (DownloadCompleted != null)
                     wb.DownloadFileCompleted += DownloadCompleted;
@@ -590,7 +590,7 @@ namespace CloudPackManager.Services
             }
             else
             {
-                if (retVal == string.Empty)
+                if (retVal == string.Empty && Items != null)
                 {
                     foreach (var ex_item in Items.Where(x => x.SKU.Split('-')[0] == sku.Split('-')[0]).ToList())
                     {
@@ -607,8 +607,9 @@ namespace CloudPackManager.Services
 
 
         /// <summary>
-        /// DTDs are ignored rather than processed, so a feed with a DOCTYPE still loads; any
-        /// failure is logged and gives null.
+        /// Loads the feed at url, or the packs host's news feed when url is empty. DTDs are ignored
+        /// rather than processed, so a feed with a DOCTYPE still loads; any failure is logged and
+        /// gives null.
         /// </summary>
         public SyndicationFeed DownloadNews(string url)
         {
@@ -616,7 +617,7 @@ namespace CloudPackManager.Services
             {
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.DtdProcessing = DtdProcessing.Ignore;
-                using (var reader = XmlReader.Create(NewsUrl, settings))
+                using (var reader = XmlReader.Create(string.IsNullOrEmpty(url) ? NewsUrl : url, settings))
                 {
                     return SyndicationFeed.Load(reader);
                 }
@@ -662,6 +663,8 @@ namespace CloudPackManager.Services
                     if (tsvData != string.Empty)
                     {
                         var dt = ReadItemsFromString(tsvData);
+                        // This catalogue's sale windows replace the ones read before.
+                        SaleItems.Clear();
                         // Ids follow row order among parsed rows, starting at 1, and dropped rows
                         // still use up a number; for example, if row 2 has no price, the next kept
                         // item gets Id 3.
@@ -962,9 +965,9 @@ namespace CloudPackManager.Services
         DataTable ReadItemsFromString(string tsvData)
         {
             var dt = new DataTable();
-            // Lines are split on Environment.NewLine, the line ending of the system running the
-            // client.
-            var lines = tsvData.Split(Environment.NewLine);
+            // Line ends of either style are made the system's own before the split, as ReadAllLines
+            // accepts either.
+            var lines = tsvData.ReplaceLineEndings().Split(Environment.NewLine);
             int rowNo = 0;
             string[] columns = null;
             foreach (var line in lines)

@@ -121,27 +121,29 @@ namespace CloudPackManager.Services
 
                 if (nTotalFiles != 0)
                 {
-                    foreach (Thread thread in _threads)
+                    // Reported before the first file starts, so a run that ends at once still ends as not downloading.
+                    DownloadStarting?.Invoke();
+
+                    _isDownloading = true;
+
+                    // A finished file leaves the lists under the lock, so they are walked under it too.
+                    lock (_lock)
                     {
-                        FileExDownloader downloader = (FileExDownloader)(_instances[nIndex]);
-                        if (downloader._IsStarted == false)
+                        foreach (Thread thread in _threads)
                         {
-                            lock (_lock)
+                            FileExDownloader downloader = (FileExDownloader)(_instances[nIndex]);
+                            if (downloader._IsStarted == false)
                             {
                                 downloader._Id = nIndex;
                                 thread.Start();
                                 _activeDownloadCount++;
                             }
+
+                            if (_activeDownloadCount == _Limit)
+                                break;
+                            nIndex++;
                         }
-
-                        if (_activeDownloadCount == _Limit)
-                            break;
-                        nIndex++;
                     }
-
-                    DownloadStarting?.Invoke();
-
-                    _isDownloading = true;
                 }
             }
             catch (Exception ex)
@@ -179,6 +181,12 @@ namespace CloudPackManager.Services
                     _activeDownloadCount--;
                     _downloadedFiles++;
                     removeFromInternalPool(thread);
+                    // A file that failed ends the run like a stop, so the run is not reported as complete.
+                    if (!isSuccess)
+                    {
+                        Assistant.LogToFile(thread.FileName + " --- " + err);
+                        _isStop = true;
+                    }
                 }
 
                 int id = thread._Id;

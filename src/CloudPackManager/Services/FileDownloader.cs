@@ -253,7 +253,7 @@ namespace CloudPackManager.Services
                 WebRequest req = WebRequest.Create(url);
                 req.Method = "HEAD";
 
-                WebResponse rsp = req.GetResponse();
+                using WebResponse rsp = req.GetResponse();
                 long ContentLength;
                 if (long.TryParse(rsp.Headers.Get("Content-Length"), out ContentLength))
                 {

@@ -77,7 +77,7 @@ namespace CloudPackManager.Services
                     _TotalSize = GetFileSizeFromUrl(_DocumentUrl);
                     input = (WebRequest.Create(_DocumentUrl) as HttpWebRequest).GetResponse().GetResponseStream();
                     byte[] bytes = ReadFully(input, BUFFER_SIZE);
-                    output = new FileStream(_FilePath, FileMode.OpenOrCreate, FileAccess.Write);
+                    output = new FileStream(_FilePath, FileMode.Create, FileAccess.Write);
                     output.Write(bytes, 0, bytes.Length);
                     output.Close();
                     input.Close();
@@ -211,14 +211,22 @@ namespace CloudPackManager.Services
         public long GetFileSizeFromUrl(string url)
         {
             long size = 0;
-            WebRequest req = WebRequest.Create(url);
-            req.Method = "HEAD";
-
-            WebResponse rsp = req.GetResponse();
-            long ContentLength;
-            if (long.TryParse(rsp.Headers.Get("Content-Length"), out ContentLength))
+            try
             {
-                size = ContentLength;
+                WebRequest req = WebRequest.Create(url);
+                req.Method = "HEAD";
+
+                using WebResponse rsp = req.GetResponse();
+                long ContentLength;
+                if (long.TryParse(rsp.Headers.Get("Content-Length"), out ContentLength))
+                {
+                    size = ContentLength;
+                }
+            }
+            catch (Exception e)
+            {
+                // The size only feeds the progress, so a server that refuses HEAD still gets its GET.
+                Assistant.LogToFile(e.Message);
             }
             return size;
         }
