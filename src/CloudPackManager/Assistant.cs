@@ -274,12 +274,12 @@ namespace CloudPackManager
                 {
                     if (File.Exists(file3) == false)
                     {
-                        var img1 = new System.Drawing.Bitmap(file1);
-                        var img2 = new System.Drawing.Bitmap(file2);
+                        using var img1 = new System.Drawing.Bitmap(file1);
+                        using var img2 = new System.Drawing.Bitmap(file2);
 
-                        var img3 = new System.Drawing.Bitmap(img1.Width, img1.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                        using var img3 = new System.Drawing.Bitmap(img1.Width, img1.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-                        System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(img3);
+                        using System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(img3);
                         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
 
                         g.DrawImage(img1, new System.Drawing.Rectangle(0, 0, img1.Width, img1.Height), new System.Drawing.Rectangle(0, 0, img1.Width, img1.Height), System.Drawing.GraphicsUnit.Pixel);
@@ -812,7 +812,7 @@ namespace CloudPackManager
             {
                 string host = "google.com";
                 byte[] buffer = new byte[32];
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
                 PingOptions options = new PingOptions();
                 PingReply reply = pingSender.Send(host, 7000, buffer, options);
                 return reply.Status == IPStatus.Success;

@@ -62,7 +62,13 @@ namespace CloudPackManager.Tests
             OptionViewModel.Instance.IsStartAutomatically = true;
             Assert.False(Closed(window));
             Assert.False(window.IsVisible);
+            // The host's kill closes it all the same.
+            bool killed = false;
+            window.Closed += (s, e) => killed = true;
+            TestApp.HostSend("REQUEST_KILL");
+            TestApp.Until(() => killed);
 
+            window = OpenConnected();
             OptionViewModel.Instance.IsStartAutomatically = false;
             int closedBefore = TestApp.Sent("CLOSED");
             Assert.True(Closed(window));
@@ -77,14 +83,18 @@ namespace CloudPackManager.Tests
             bool closed = false;
             window.Closed += (s, e) => closed = true;
 
-            window.Close();
-            TestApp.Until(() => window.OwnedWindows.OfType<MsBoxStandardWindow>().Any());
-            Assert.False(closed);
-            window.OwnedWindows.OfType<MsBoxStandardWindow>().Single().ButtonResult = Enums.ButtonResult.Cancel;
-            window.OwnedWindows.OfType<MsBoxStandardWindow>().Single().Close();
-            TestApp.Until(() => !window.OwnedWindows.Any());
-            Assert.False(closed);
-            Assert.True(ManagerViewModel.Instance.IsDownloading);
+            // Cancel, or the box closed without a button, keeps the window and the download.
+            foreach (var answer in new[] { Enums.ButtonResult.Cancel, Enums.ButtonResult.None })
+            {
+                window.Close();
+                TestApp.Until(() => window.OwnedWindows.OfType<MsBoxStandardWindow>().Any());
+                Assert.False(closed);
+                window.OwnedWindows.OfType<MsBoxStandardWindow>().Single().ButtonResult = answer;
+                window.OwnedWindows.OfType<MsBoxStandardWindow>().Single().Close();
+                TestApp.Until(() => !window.OwnedWindows.Any());
+                Assert.False(closed);
+                Assert.True(ManagerViewModel.Instance.IsDownloading);
+            }
 
             window.Close();
             TestApp.Until(() => window.OwnedWindows.OfType<MsBoxStandardWindow>().Any());

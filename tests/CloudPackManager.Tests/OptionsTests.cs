@@ -156,6 +156,33 @@ namespace CloudPackManager.Tests
             }
         }
 
+        [AvaloniaFact]
+        public void Clearing_the_local_path_asks_first_then_forgets_it_and_its_wf_files()
+        {
+            var window = SignedInWindow();
+            var boxes = new System.Collections.Generic.List<MsBoxStandardWindow>();
+            Window.WindowOpenedEvent.AddClassHandler<MsBoxStandardWindow>((w, e) => boxes.Add(w));
+            string root = Directory.CreateDirectory(Path.Combine(TestApp.Work, "clear-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(root, "a.wf"), "cache");
+            DatabaseManager.Instance.Options.default_path = root;
+            var clear = Find<Button>(window.FindControl<OptionView>("viewOptionView"), "btnClearFolder");
+
+            // The box closed without a button keeps the path.
+            clear.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            TestApp.Until(() => boxes.Count == 1);
+            boxes[0].Close();
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(File.Exists(Path.Combine(root, "a.wf")));
+            Assert.Equal(root, DatabaseManager.Instance.Options.default_path);
+
+            clear.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            TestApp.Until(() => boxes.Count == 2);
+            boxes[1].ButtonResult = Enums.ButtonResult.Ok;
+            boxes[1].Close();
+            TestApp.Until(() => !File.Exists(Path.Combine(root, "a.wf")));
+            Assert.Equal(("", "(not set)"), (DatabaseManager.Instance.Options.default_path, OptionViewModel.Instance.DefaultPath));
+        }
+
         static void Send(ContactView contact)
         {
             Find<Button>(contact, "btnSend").Command.Execute(null);

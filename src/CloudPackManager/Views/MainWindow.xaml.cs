@@ -227,8 +227,8 @@ namespace CloudPackManager.Views
                        Icon = CloudPackManager.Enums.Icon.Warning
                    }).ShowDialog(this);
 
-                // Cancel keeps the window open and the download untouched.
-                if (result == ButtonResult.Cancel)
+                // Cancel, or the box closed without a button, keeps the window open and the download untouched.
+                if (result != ButtonResult.Ok)
                 {
                     e.Cancel = true;
                     return;
@@ -285,7 +285,7 @@ namespace CloudPackManager.Views
                        Icon = CloudPackManager.Enums.Icon.Warning
                    }).ShowDialog(this);
 
-                if (result == ButtonResult.Cancel)
+                if (result != ButtonResult.Ok)
                 {
                     e.Cancel = true;
                     return;
@@ -580,12 +580,12 @@ namespace CloudPackManager.Views
                     storeview.ListboxItems_SelectionChanged(null, null);
                     storeview.ListBoxItems.ScrollIntoView(item);
 
-                    // A one-shot one-second timer scrolls again and then presses the version
-                    // button matching the SKU suffix. For example, "ABC12B" triggers BtnBpck_Click
-                    // and "ABC12A" triggers BtnApck_Click.
+                    // A one-shot timer of delay milliseconds scrolls again and then presses the
+                    // version button matching the SKU suffix. For example, "ABC12B" triggers
+                    // BtnBpck_Click and "ABC12A" triggers BtnApck_Click.
                     System.Timers.Timer cp = new System.Timers.Timer();
                     cp.AutoReset = false;
-                    cp.Interval = 1000;
+                    cp.Interval = delay;
                     cp.Elapsed += (object ss, ElapsedEventArgs ee) =>
                     {
                         try
@@ -659,23 +659,24 @@ namespace CloudPackManager.Views
                 // REQUEST_VISIBLE or the user presses F12.
                 if (Assistant.IsFromBH && Assistant.IsAutoLaunch)
                     this.Hide();
+
+                // F12 toggles the window's visibility, which gives a way to reveal a window that was
+                // hidden for the host. It is registered once, however often the window opens.
+                KeyDown += (s, b) =>
+                {
+                    if(b.Key == Key.F12)
+                    {
+                        Assistant.LogToFile("F12 pressed");
+                        if(IsVisible)
+                        {
+                            Hide();
+                            return;
+                        }
+                        Show();
+                    }
+                };
             }
             isFirstOpened = true;
-            // F12 toggles the window's visibility, which gives a way to reveal a window that was
-            // hidden for the host.
-            KeyDown += (s, b) =>
-            {
-                if(b.Key == Key.F12)
-                {
-                    Assistant.LogToFile("F12 pressed");
-                    if(IsVisible)
-                    {
-                        Hide();
-                        return;
-                    }
-                    Show();
-                }
-            };
             Focusable = true;
             Focus();
         }

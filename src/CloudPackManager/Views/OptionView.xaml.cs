@@ -231,11 +231,17 @@ namespace CloudPackManager.Views
             };
 
             // The progress window shown above is hidden in RunWorkerCompleted, again through the
-            // UI dispatcher.
+            // UI dispatcher. After a failed refresh the pages are filled again from what is there.
             bw.RunWorkerCompleted += (s, ee) => {
                 {
                     Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
+                        if (ee.Error != null)
+                        {
+                            Assistant.LogToFile(ee.Error.Message);
+                            StoreViewModel.Instance.Init();
+                            ManagerViewModel.Instance.Init();
+                        }
                         MainWindow.Instance.HideProgressWindow();
                     });
                 };
@@ -287,6 +293,8 @@ namespace CloudPackManager.Views
                 // RunWorkerAsync, here the UI thread's, so the view models are rebuilt without
                 // dispatching.
                 downloadWorker.RunWorkerCompleted += (ss, ee) => {
+                    if (ee.Error != null)
+                        Assistant.LogToFile(ee.Error.Message);
                     StoreViewModel.Instance.Init();
                     ManagerViewModel.Instance.Init();
 
@@ -323,8 +331,8 @@ namespace CloudPackManager.Views
                 .GetMessageBoxStandardWindow(msgBoxStandardParams);
             var result = await messageBoxStandardWindow.ShowDialog(MainWindow.Instance);
 
-            // Only Cancel stops here; any other result goes on to clear the path.
-            if (result == ButtonResult.Cancel)
+            // Only Ok goes on to clear the path; Cancel or the box closed without a button stops here.
+            if (result != ButtonResult.Ok)
                 return;
 
             // Saved before the stored value is blanked, because the cache deletion below needs the
