@@ -86,7 +86,8 @@ namespace CloudPackManager.Services
 			    {
                     if (_isCompleted) return;
                     _isCompleted = true;
-                    DownloadCompleted?.Invoke(false);
+                    // A run stopped (or failed) while this file finished ends as stopped.
+                    DownloadCompleted?.Invoke(_isStop);
                     _isDownloading = false;
 				    return;
 			    }
