@@ -209,7 +209,7 @@ namespace CloudPackManager
 
             if (files.Length < total)
             {
-                double percentage = (double)((total - files.Length) / (double)total);
+                double percentage = (total - files.Length) / (double)total;
                 if (percentage > high)
                 {
                     return DownloadMissingState.FileManyMissing;

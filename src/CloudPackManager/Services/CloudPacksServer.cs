@@ -734,7 +734,7 @@ namespace CloudPackManager.Services
 
                                 // Set to true when the item is kept: either it lacks a complete
                                 // sale window, or the current time lies inside it.
-                                bool failOnSale = false;
+                                bool isKept = false;
                                 DateTime tSaleDate, eSaleDate;
                                 // Only both dates present count as a window; with one or both
                                 // missing, the item is kept and no SaleItem is recorded.
@@ -747,14 +747,14 @@ namespace CloudPackManager.Services
                                     if (tSaleDate <= DateTime.Now && eSaleDate >= DateTime.Now)
                                     {
                                         SaleItems.Add(new SaleItem() { SKU = item.SKU, sale_start_date = tSaleDate, sale_end_date = eSaleDate });
-                                        failOnSale = true;
+                                        isKept = true;
                                     }
                                 }
                                 else
                                 {
-                                    failOnSale = true;
+                                    isKept = true;
                                 }
-                                if (failOnSale == true)
+                                if (isKept == true)
                                     collection.Add(item);
                             }
                         }

@@ -129,7 +129,7 @@ namespace CloudPackManager.Services
                             Purchased_Items.cloudpacks.Add(new PurchasedItem()
                             {
                                 SKU = sku,
-                                dl_count = 3,
+                                dl_count = Assistant.Total_Download_Count,
                                 date_purchased = DateTime.Now,
                                 price = price,
                                 oder_id = order_id,
