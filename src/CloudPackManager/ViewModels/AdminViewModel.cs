@@ -120,27 +120,7 @@ namespace CloudPackManager.ViewModels
                                 // null price or unparsable text skips the pack.
                                 if (meta != null && meta.price != null && float.TryParse(meta.price, out this_price) && this_price > 0)
                                 {
-                                    // The display fields are copied from the metadata. PacksItem
-                                    // keeps the metadata itself so that SelectedPItem can match by
-                                    // SKU later.
-                                    var new_item = new CPItemViewModel
-                                    {
-                                        Id = meta.Id,
-                                        Title = meta.library_name,
-                                        ImageUri = meta.image_uri,
-                                        SourceNames = meta.SKU,
-                                        Description = meta.short_description,
-                                        Price = meta.price,
-                                        Tag = meta.company,
-                                        Company = meta.company,
-                                        Library_Title = meta.library_title,
-                                        AddToNewDB = false,
-                                        Other = "",
-                                        PacksItem = meta,
-                                        PromoText = meta.promo_text,
-                                        Library_Name = meta.library_name
-                                    };
-                                    PurchasedItems.Add(new_item);
+                                    PurchasedItems.Add(NewListItem(meta));
                                 }
                             }
                         }
@@ -232,6 +212,30 @@ namespace CloudPackManager.ViewModels
             Instance = this;
         }
         /// <summary>
+        /// The list entry of a pack for both Admin lists: the display fields are copied from the
+        /// metadata, and PacksItem keeps the metadata itself so that SelectedPItem can match by SKU.
+        /// </summary>
+        private static CPItemViewModel NewListItem(CloudPacksItem meta)
+        {
+            return new CPItemViewModel
+            {
+                Id = meta.Id,
+                Title = meta.library_name,
+                ImageUri = meta.image_uri,
+                SourceNames = meta.SKU,
+                Description = meta.short_description,
+                Price = meta.price,
+                Tag = meta.company,
+                Company = meta.company,
+                Library_Title = meta.library_title,
+                AddToNewDB = false,
+                Other = "",
+                PacksItem = meta,
+                PromoText = meta.promo_text,
+                Library_Name = meta.library_name
+            };
+        }
+        /// <summary>
         /// Rebuilds UnPurchasedItems from the catalogue: the priced packs (the same rule as the
         /// purchased list) that are not in the selected user's record and whose manufacturer or
         /// name contains the filter, ignoring case. An empty filter lists them all.
@@ -249,24 +253,7 @@ namespace CloudPackManager.ViewModels
                     && (info == null || !info.cloudpacks.Any(x => x.SKU == meta.SKU))
                     && (meta.company + " " + meta.library_name).ToLower().Contains(filter.ToLower()))
                 {
-                    var new_item = new CPItemViewModel
-                    {
-                        Id = meta.Id,
-                        Title = meta.library_name,
-                        ImageUri = meta.image_uri,
-                        SourceNames = meta.SKU,
-                        Description = meta.short_description,
-                        Price = meta.price,
-                        Tag = meta.company,
-                        Company = meta.company,
-                        Library_Title = meta.library_title,
-                        AddToNewDB = false,
-                        Other = "",
-                        PacksItem = meta,
-                        PromoText = meta.promo_text,
-                        Library_Name = meta.library_name
-                    };
-                    UnPurchasedItems.Add(new_item);
+                    UnPurchasedItems.Add(NewListItem(meta));
                 }
             }
         }
