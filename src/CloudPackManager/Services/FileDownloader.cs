@@ -245,7 +245,7 @@ namespace CloudPackManager.Services
             return _TotalFileSize;
         }
 
-        public long GetFileSizeFromUrl(string url)
+        public static long GetFileSizeFromUrl(string url)
         {
             long size = 0;
             try
@@ -262,6 +262,7 @@ namespace CloudPackManager.Services
             }
             catch (Exception e)
             {
+                // The size only feeds the progress, so a server that refuses HEAD still gets its GET.
                 Assistant.LogToFile(e.Message);
             }
             

@@ -74,7 +74,7 @@ namespace CloudPackManager.Services
                 }
                 if (!_IsNoDownloadIfExist || (_IsNoDownloadIfExist && !File.Exists(_FilePath)))
                 {
-                    _TotalSize = GetFileSizeFromUrl(_DocumentUrl);
+                    _TotalSize = FileDownloader.GetFileSizeFromUrl(_DocumentUrl);
                     input = (WebRequest.Create(_DocumentUrl) as HttpWebRequest).GetResponse().GetResponseStream();
                     byte[] bytes = ReadFully(input, BUFFER_SIZE);
                     output = new FileStream(_FilePath, FileMode.Create, FileAccess.Write);
@@ -206,29 +206,6 @@ namespace CloudPackManager.Services
             Array.Copy(buffer, ret, read);
 
             return ret;
-        }
-
-        public long GetFileSizeFromUrl(string url)
-        {
-            long size = 0;
-            try
-            {
-                WebRequest req = WebRequest.Create(url);
-                req.Method = "HEAD";
-
-                using WebResponse rsp = req.GetResponse();
-                long ContentLength;
-                if (long.TryParse(rsp.Headers.Get("Content-Length"), out ContentLength))
-                {
-                    size = ContentLength;
-                }
-            }
-            catch (Exception e)
-            {
-                // The size only feeds the progress, so a server that refuses HEAD still gets its GET.
-                Assistant.LogToFile(e.Message);
-            }
-            return size;
         }
     }
 }
